@@ -1,0 +1,1 @@
+namespace Toolbox.Core; internal static class Placeholder {}
