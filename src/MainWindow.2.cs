@@ -18,7 +18,10 @@ public sealed partial class MainWindow : Window {
         return style;
     }
 
-    private void Status(string text) => status.Text = text;
+    private void Status(string text, StatusSeverity severity = StatusSeverity.Info) {
+        status.Text = text;
+        status.Foreground = ColorBrush(severity == StatusSeverity.Error ? LibraryError : LibraryMuted);
+    }
 
     /// <summary>
     /// Any exception from the action ends up as the status text instead of propagating, so one

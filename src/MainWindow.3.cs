@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
         var package = packages["source-ledger"];
         var manifest = modules.Verify(package);
         modules.Install(package, manifest.Capabilities.ToHashSet(StringComparer.Ordinal));
-        OpenTool("source-ledger", path: path);
+        OpenTool("source-ledger", smokeReport: path);
         var report = File.ReadAllText(path);
         // All six fragments must appear, compared ordinally: three numbered section headings plus
         // the sample lines they should contain.
@@ -675,7 +675,7 @@ public sealed partial class MainWindow : Window
         var package = packages["brand-stress-test"];
         var manifest = modules.Verify(package);
         modules.Install(package, manifest.Capabilities.ToHashSet(StringComparer.Ordinal));
-        OpenTool("brand-stress-test", path: path);
+        OpenTool("brand-stress-test", smokeReport: path);
     }
 
     internal void FinishBrandSmoke()
@@ -1144,7 +1144,7 @@ public sealed partial class MainWindow : Window
         var results = new StackPanel();
         // Holds the last successful review. Every edit and every new check resets it, so copied
         // results always match the inputs.
-        SubtitleSafeAreaReview? review = null;
+        SafeAreaReport? review = null;
 
         source.TextChanged += (_, _) =>
         {
@@ -1276,7 +1276,7 @@ public sealed partial class MainWindow : Window
         var package = packages["subtitle-safe-area"];
         var manifest = modules.Verify(package);
         modules.Install(package, manifest.Capabilities.ToHashSet(StringComparer.Ordinal));
-        OpenTool("subtitle-safe-area", path: report);
+        OpenTool("subtitle-safe-area", smokeReport: report);
     }
 
     /// <summary>
@@ -1293,8 +1293,8 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(right, 1);
         grid.Children.Add(left);
         grid.Children.Add(right);
-        var before = Input("Original draft", multiline: true, parent: left);
-        var after = Input("Revised draft", multiline: true, parent: right);
+        var before = Input("Original draft", multiline: true, container: left);
+        var after = Input("Revised draft", multiline: true, container: right);
         // The editors sit in an expanded Expander, whose header uses the window's foreground
         // colour.
         var editor = new Expander

@@ -506,7 +506,7 @@ public sealed partial class MainWindow : Window
         foreach (var key in probes)
         {
             if (activeLauncherId is not null) break;
-            RegisterLauncher(key, persist: true);
+            RegisterLauncher(key, save: true);
         }
         if (handle is null || activeLauncherId is not { } originalId) throw new InvalidOperationException("The fixture requires an active Launcher shortcut.");
         var originalKey = preferredHotkey;
@@ -569,8 +569,8 @@ public sealed partial class MainWindow : Window
         if (handle is null) throw new InvalidOperationException("The shortcut fixture needs a native window.");
         // Falls back to 120 when 119 didn't become the active preferred key. Either way the test
         // needs a non-default shortcut to be active.
-        RegisterLauncher(119, persist: true);
-        if (preferredHotkey != 119 || activeLauncherId is null) RegisterLauncher(120, persist: true);
+        RegisterLauncher(119, save: true);
+        if (preferredHotkey != 119 || activeLauncherId is null) RegisterLauncher(120, save: true);
         if (preferredHotkey == DefaultLauncherKey || activeLauncherId is not { } customId)
             throw new InvalidOperationException("Couldn’t activate a custom Launcher shortcut.");
         var customKey = preferredHotkey;

@@ -278,7 +278,6 @@ namespace Cynofen.Toolbox
     long Revision,
     SignedPackage? Index,
     Dictionary<string, string> Packages);
-        private sealed record ArtEntry(string Id, string Category);
         private sealed record ToolInput(string? Text = null, string[]? Files = null);
         private sealed record ClipboardEntry(string Text, DateTimeOffset Captured, bool Pinned);
     }

@@ -1,9 +1,5 @@
 /*
- * Builds the main window: it loads settings and saved placement, applies the theme, routes Ctrl+K
- * and tray balloon clicks to the launcher, and wires the tray exit and update items, then sizes
- * and places itself and shows the catalog. After Loaded it calls InitializeNative and runs job
- * recovery through RunJob. It starts background update checks only when no isolated data root was
- * passed. The nested AudioToolControls binds one audio module's panels. It shares the window's
+ * Holds the Stay Awake duration choices. The nested AudioToolControls binds one audio module's panels. It shares the window's
  * audioReport field between analysis, preview, copy and export, and it drops an analysis result if
  * the selection changed while the analysis ran.
  */
@@ -23,64 +19,10 @@ using global::Toolbox.Core;
 
 public sealed partial class MainWindow : Window
 {
-	public MainWindow(string? isolatedDataRoot)
+	private sealed record AwakeDuration(string Label, int? Minutes)
 	{
-		settings = new SettingsStore(isolatedDataRoot);
-		placement = new WindowPlacementStore(isolatedDataRoot);
-		settingsData = settings.Load();
-		accountSnapshot = settings.AccountSnapshot;
-		placementData = placement.Load();
-		ThemeController.Apply(settingsData.Appearance.Theme);
-		BackgroundColor = (Brush)FindResource("ToolboxBackground");
-
-		host.AllowDrop = false;
-		host.NavigationUIVisibility = System.Windows.Navigation.NavigationUIVisibility.Hidden;
-		shortcut.KeyDown += (_, args) => {
-			if(args.Key == Key.K && Keyboard.Modifiers == ModifierKeys.Control) {
-				args.Handled = true;
-				OpenLauncher();
-			}
-		};
-		shutdown.TargetMenu = tray.ContextMenu;
-		shutdown.ExitSelected += (_, _) => Dispatcher.Invoke(() => {
-			closing = true;
-			Close();
-		});
-		shutdown.UpdateSelected += async (_, _) => await CheckForUpdates(true);
-		tips.BalloonTipClicked += (_, _) => Dispatcher.Invoke(OpenLauncher);
-
-		RefreshSleepStatus();
-
-		Width = placementData.Width;
-		Height = placementData.Height;
-		// Saved coordinates are used as stored. Otherwise the window is centred in the work area
-		// of the saved monitor: for example, a 1920-wide area with Width 1200 gives Left =
-		// area.Left + 360.
-		if(placementData.Left is { } left && placementData.Top is { } top) {
-			WindowStartupLocation = WindowStartupLocation.Manual;
-			Left = left;
-			Top = top;
-		} else if(WorkAreaAt(placementData.Monitor) is { } area) {
-			WindowStartupLocation = WindowStartupLocation.Manual;
-			Left = area.Left + (area.Width - Width) / 2;
-			Top = area.Top + (area.Height - Height) / 2;
-		}
-		// The size is set before maximizing, so restoring the window returns it to the saved Width
-		// and Height.
-		if(WindowPlacementStore.IsMaximized(placementData.State))
-			WindowState = WindowState.Maximized;
-		Loaded += (_, _) => InitializeNative();
-		Loaded += async (_, _) => {
-			// Recover runs on the thread pool. The token passed to Task.Run only prevents a start
-			// that has not happened yet.
-			await RunJob(async token => await Task.Run(() => jobs.Recover(), token));
-			if(isolatedDataRoot is null)
-				Protect(StartBackgroundUpdateChecks);
-		};
-		ShowCatalog();
+		public TimeSpan? Span => Minutes is int m ? TimeSpan.FromMinutes(m) : null;
 	}
-
-	private sealed record AwakeDuration(string Label, int? Minutes);
 
 	private sealed class AudioToolControls
 	{

@@ -194,27 +194,6 @@ public sealed partial class MainWindow : Window
         Status($"Exported {selected.Length} task(s).");
     });
 
-    void ShowClipboard()
-    {
-        rows.Children.Clear();
-        // Pinned entries come first because true sorts above false. Within each group the saved
-        // order is kept, and an empty query matches every entry.
-        foreach (var entry in clips.OrderByDescending(item => item.Pinned).Where(item => item.Text.Contains(query.Text, StringComparison.OrdinalIgnoreCase)))
-        {
-            // The preview is cut to 280 characters, but the copy button copies the full text.
-            AddCopy(rows, entry.Text[..Math.Min(entry.Text.Length, 280)]);
-            var actions = ButtonRow(rows);
-            AddButton(actions, "Copy entry", () => CopyText(entry.Text));
-            AddButton(actions, entry.Pinned ? "Unpin" : "Pin", () => Protect(() => {
-                // Entries are immutable, so the pin toggle replaces the entry at its index with a
-                // changed copy.
-                clips[clips.IndexOf(entry)] = entry with { Pinned = !entry.Pinned };
-                // Saving and then redrawing makes the button label flip between Pin and Unpin.
-                SaveSetting("clipboard", clips); ShowClipboard(); }));
-            if (IsInstalled("notes-to-actions")) AddButton(actions, "Send to Notes to Actions", () => OpenTool("notes-to-actions", new(entry.Text, null)));
-        }
-    }
-
     /// <summary>
     /// Capture turns on only when clipboardListener is true; otherwise the status reports that
     /// monitoring is unavailable.

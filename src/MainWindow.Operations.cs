@@ -629,31 +629,6 @@ public sealed partial class MainWindow
         page.Children.Add(rows);
     }
 
-    /// <summary>
-    /// Lists exact duplicates among the top-level files of root. Files are first grouped by length,
-    /// and only lengths shared by two or more files get hashed, so a file with a unique size is
-    /// never read. Among those, files whose hashes also match form a group. Each group is sorted by
-    /// ordinal path, so repeated scans list it in the same order. Subfolders are not searched.
-    /// </summary>
-    private static string[][] FindDuplicateGroups(string root, CancellationToken token) =>
-        Directory.EnumerateFiles(root, "*", SearchOption.TopDirectoryOnly)
-            .Select(path => new FileInfo(path))
-            .Where(info => (info.Attributes & FileAttributes.ReparsePoint) == 0)
-            .GroupBy(info => info.Length)
-            .Where(group => group.Count() > 1)
-            .SelectMany(group => group
-                .Select(info => new
-                {
-                    info.FullName,
-                    info.Name,
-                    Hash = Convert.ToHexString(FileJobs.HashFile(info.FullName, token))
-                })
-                .GroupBy(item => item.Hash)
-                .Where(items => items.Count() > 1)
-                .Select(items => items.Select(item => item.FullName).OrderBy(file => file, StringComparer.Ordinal)
-                    .ToArray()))
-            .ToArray();
-
     private void ShowFolderSnapshot()
     {
         snapshotFolder = snapshotBaseline = null;

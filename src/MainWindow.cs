@@ -117,13 +117,13 @@ public sealed partial class MainWindow : Window
             if (launcherDefault)
             {
                 ShowLauncher();
-                if (startAwake == true) StartStayAwake(true);
+                if (startAwake == true) StartStayAwake(AwakeDurations[awakeDurationIndex].Span, awakeDisplay);
             }
             else
             {
                 ShowCatalog();
                 if (startAwake is null) await OfferStayAwakeAsync();
-                else if (startAwake == true) StartStayAwake(true);
+                else if (startAwake == true) StartStayAwake(AwakeDurations[awakeDurationIndex].Span, awakeDisplay);
             }
             Status("Toolbox ready.");
             // Release checks run once right away and then on each timer tick.
@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
         page.Children.Add(header);
         switch (id)
         {
-            case "rewind": ShowRewind(input?.Text, validateOnly: false); break;
+            case "rewind": ShowRewind(input?.Text, runDemo: false); break;
             case "text-compare": ShowTextCompare(); break;
             case "folder-snapshot": ShowFolderSnapshot(); break;
             case "spec-shredder":
@@ -433,11 +433,11 @@ public sealed partial class MainWindow : Window
             case "memory-check": ShowMemoryCheck(input?.Text); break;
             case "shortcut-practice": ShowShortcutPractice(smokeReport); break;
             case "soundfont-program-audit": ShowSoundFontAudit(smokeReport); break;
-            case "asset-attribution-pack": ShowAssetAttribution(smokeReport); break;
+            case "asset-attribution-pack": ShowAttribution(); break;
             case "reading-plan-reflow": ShowReadingPlan(smokeReport); break;
             case "subtitle-safe-area": ShowSubtitleSafeArea(input?.Text, smokeReport); break;
             case "margin-notes":
-            case "bug-interview": ShowVoice(id, input?.Text, validateOnly: false); break;
+            case "bug-interview": ShowVoice(id, input?.Text, demo: false); break;
             case "region-ocr": ShowRegionOcr(); break;
             case "screenshot-finder": ShowScreenshotFinder(); break;
             case "clip-vault": ShowClipboard(); break;
@@ -513,7 +513,7 @@ public sealed partial class MainWindow : Window
     /// stay-awake refreshes stop once their page is gone. It also resets scrolling to the top and
     /// redraws the title and description.
     /// </summary>
-    void ResetPage(string title, string description)
+    void ResetPage(string title, string description = "")
     {
         StopAudioPreview();
         refreshSnapshotPage = null;

@@ -116,7 +116,6 @@ void ShowLibrary()
  DockPanel searchRow=new();
  StackPanel controls=new(){Orientation=Orientation.Horizontal};
  AddButton(controls,"Import Module…",ImportModule);
- Protect(ShowCatalog);
  DockPanel.SetDock(controls,Dock.Right);searchRow.Children.Add(controls);
  // Starting from libraryQuery lets a rebuilt page keep the user's query.
  TextBox search=new(){Text=libraryQuery,Height=31,Margin=new(0,4,10,4),Padding=new(8,5,8,4),ToolTip="Search modules",Tag="Search modules"};
