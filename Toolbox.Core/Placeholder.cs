@@ -1,1 +1,0 @@
-namespace Toolbox.Core; internal static class Placeholder {}
