@@ -9,7 +9,7 @@ public sealed record ModuleManifest(string Id, string Title, string Description,
     string MinimumHost, string Example, string[] Capabilities);
 
 /// <summary>
-/// A module file: the manifest's JSON text and an ECDSA P-256 / SHA-256 signature of its UTF-8
+/// A module file: the manifest's JSON text and an ECDSA P-256 / SHA-256 signature (DER) of its UTF-8
 /// bytes by the publisher, in Base64.
 /// </summary>
 public sealed record SignedPackage(string Manifest, string Signature);
@@ -38,7 +38,7 @@ public sealed partial class ModuleCatalog(string root, string publisherKey)
         byte[] signature;
         try { signature = Convert.FromBase64String(package.Signature ?? ""); }
         catch (FormatException) { signature = []; }
-        if (package.Manifest is null || !key.VerifyData(Encoding.UTF8.GetBytes(package.Manifest), signature, HashAlgorithmName.SHA256))
+        if (package.Manifest is null || !key.VerifyData(Encoding.UTF8.GetBytes(package.Manifest), signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
             throw new InvalidDataException("The module signature is not valid.");
         var manifest = JsonSerializer.Deserialize<ModuleManifest>(package.Manifest, LocalJson.Options);
         if (manifest is null || !ModuleId().IsMatch(manifest.Id ?? "") || !System.Version.TryParse(manifest.Version, out _))
