@@ -43,10 +43,6 @@ public class PixelSizes { }
 public class ProgramAudit { }
 public class ProgramChange { }
 public class PublicReleases { }
-public class ReadingDay { }
-public class ReadingModuleText { }
-public class ReadingPlan { }
-public class ReadingPlanResult { }
 public class RecipeOperation { }
 public class RedlineNote { }
 public class RedlineReview { }
