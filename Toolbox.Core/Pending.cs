@@ -3,8 +3,6 @@
 namespace Toolbox.Core;
 
 public class TextComparison { }
-public class ActionExtractor { }
-public class ActionItem { }
 public class AttributionReview { }
 public class AudioDifference { }
 public class AudioModules { }
@@ -28,7 +26,6 @@ public class FolderSnapshot { }
 public class FolderSnapshots { }
 public class IdeaCollision { }
 public class IdeaConnectionFinder { }
-public class MarkdownExport { }
 public class MemoryCheck { }
 public class MemoryJudgment { }
 public class MemoryQuote { }
@@ -73,7 +70,6 @@ public class StudioVisual { }
 public class SubtitleSafeArea { }
 public class TextCompare { }
 public class TextSpan { }
-public class TextTools { }
 public class ToolboxPlatform { }
 public class TroubleshootingSummary { }
 public class ToolCatalog { }
