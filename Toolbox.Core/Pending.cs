@@ -26,10 +26,6 @@ public class FolderSnapshot { }
 public class FolderSnapshots { }
 public class IdeaCollision { }
 public class IdeaConnectionFinder { }
-public class MemoryCheck { }
-public class MemoryJudgment { }
-public class MemoryQuote { }
-public class MemoryReport { }
 public class MixRecall { }
 public class ModelClient { }
 public class ModelResults { }
