@@ -2,7 +2,6 @@
 // build reports the members it still needs; a type moves out of this file once it is written.
 namespace Toolbox.Core;
 
-public class TextComparison { }
 public class AttributionReview { }
 public class AudioDifference { }
 public class AudioModules { }
@@ -64,8 +63,6 @@ public class StudioChecks { }
 public class StudioResult { }
 public class StudioVisual { }
 public class SubtitleSafeArea { }
-public class TextCompare { }
-public class TextSpan { }
 public class ToolboxPlatform { }
 public class TroubleshootingSummary { }
 public class ToolCatalog { }
