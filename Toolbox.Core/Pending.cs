@@ -42,15 +42,8 @@ public class ReleaseHttp { }
 public class RenamePreset { }
 public class RenamePresets { }
 public class RenameRecipe { }
-public class Rewind { }
 public class RewindDifficultRanking { }
 public class RewindDifficultRankingResult { }
-public class RewindDraft { }
-public class RewindQuote { }
-public class RewindRecap { }
-public class RewindSession { }
-public class RewindSessions { }
-public class RewindSourceException { }
 public class SafeAreaBox { }
 public class SafeAreaReport { }
 public class SavedRecipe { }
