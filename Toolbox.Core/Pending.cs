@@ -11,7 +11,6 @@ public class Authenticode { }
 public class BoundedOcr { }
 public class BrandAssessment { }
 public class BrandStress { }
-public class CollisionReport { }
 public class DemoBuilder { }
 public class DemoPackage { }
 public class DownloadSorter { }
@@ -23,8 +22,6 @@ public class FileSuggestions { }
 public class FolderComparison { }
 public class FolderSnapshot { }
 public class FolderSnapshots { }
-public class IdeaCollision { }
-public class IdeaConnectionFinder { }
 public class MixRecall { }
 public class ModelClient { }
 public class ModelResults { }
