@@ -45,8 +45,6 @@ public class SafeAreaBox { }
 public class SafeAreaReport { }
 public class SavedRecipe { }
 public class ScreenshotSearch { }
-public class ShortcutPractice { }
-public class ShortcutRound { }
 public class SoundFontAudit { }
 public class SourceLedger { }
 public class StudioChecks { }
