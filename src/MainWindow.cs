@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         // write under it; CreateDirectory does nothing when it is already there.
         Directory.CreateDirectory(dataRoot);
         modules = ModuleCatalog.FromStarterCatalog(Path.Combine(dataRoot, "modules"), catalogRoot);
-        jobs = new FileJobs(Path.Combine(dataRoot, "file-journal"));
+        jobs = new FileJobs(dataRoot);
         // Missing settings fall back to an empty clipboard history and DefaultLauncherKey, so a
         // first run needs no saved files.
         clips = ReadSetting<List<ClipboardEntry>>("clipboard") ?? [];
