@@ -37,3 +37,6 @@ public sealed partial class ModuleCatalog
         [.. Directory.GetDirectories(root).Select(Path.GetFileName).Order(StringComparer.Ordinal)
             .Select(id => Installed(id!)).OfType<ModuleManifest>()];
 }
+
+/// <summary>How the status line colours a message.</summary>
+public enum StatusSeverity { Info, Error }
