@@ -31,6 +31,27 @@ public sealed class ModelClient(Uri endpoint, string model)
         return body?["response"]?.GetValue<string>() ?? throw new InvalidDataException("The model returned no text.");
     }
 
+    /// <summary>Asks the server to fetch the configured model.</summary>
+    public async Task PullAsync(CancellationToken token)
+    {
+        using var response = await Http.PostAsJsonAsync(new Uri(endpoint, "api/pull"), new { model, stream = false }, token);
+        response.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>Sends a recording to the server's transcription route and returns the text.</summary>
+    public async Task<string> TranscribeAsync(string audioPath, CancellationToken token)
+    {
+        using var form = new MultipartFormDataContent
+        {
+            { new StringContent(model), "model" },
+            { new ByteArrayContent(await File.ReadAllBytesAsync(audioPath, token)), "file", Path.GetFileName(audioPath) }
+        };
+        using var response = await Http.PostAsync(new Uri(endpoint, "v1/audio/transcriptions"), form, token);
+        response.EnsureSuccessStatusCode();
+        var body = await response.Content.ReadFromJsonAsync<JsonObject>(token);
+        return body?["text"]?.GetValue<string>() ?? throw new InvalidDataException("The model returned no transcript.");
+    }
+
     /// <summary>Runs a model task and turns an unreachable server or an unreadable answer into one
     /// message for the status line.</summary>
     public async Task<T> GuardedModelTaskAsync<T>(Func<ModelClient, Task<T>> task, CancellationToken token)

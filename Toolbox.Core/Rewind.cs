@@ -84,6 +84,19 @@ public sealed class RewindSessions(string dataRoot)
         return new(name, source);
     }
 
+    /// <summary>Saves and returns the stored name: unless replace is set, a taken name gets a
+    /// number, as in "Lecture (2)".</summary>
+    public string Save(string name, string source, bool replace)
+    {
+        var taken = Load();
+        string stored = (name ?? "").Trim();
+        for (int number = 2; !replace && taken.ContainsKey(stored); number++)
+        {
+            stored = $"{name!.Trim()} ({number})";
+        }
+        return Save(stored, source).Name;
+    }
+
     public void Delete(string name)
     {
         var sessions = Load();

@@ -9,12 +9,12 @@ namespace Cynofen.Toolbox;
 public sealed partial class MainWindow : Window {
     private static Style TextInputStyle() {
         Style style = new(typeof(TextBox));
-        _ = style.Setters.Add(new Setter(BackgroundProperty, ColorBrush(LibrarySurface)));
-        _ = style.Setters.Add(new Setter(ForegroundProperty, ColorBrush(LibraryInk)));
-        _ = style.Setters.Add(new Setter(BorderBrushProperty, ColorBrush(LibraryLine)));
-        _ = style.Setters.Add(new Setter(CaretBrushProperty, ColorBrush(LibraryInk)));
-        _ = style.Setters.Add(new Setter(PaddingProperty, new Thickness(8, 5, 8, 5)));
-        _ = style.Setters.Add(new Setter(MarginProperty, new Thickness(0, 2, 0, 7)));
+        style.Setters.Add(new Setter(BackgroundProperty, ColorBrush(LibrarySurface)));
+        style.Setters.Add(new Setter(ForegroundProperty, ColorBrush(LibraryInk)));
+        style.Setters.Add(new Setter(BorderBrushProperty, ColorBrush(LibraryLine)));
+        style.Setters.Add(new Setter(TextBoxBase.CaretBrushProperty, ColorBrush(LibraryInk)));
+        style.Setters.Add(new Setter(PaddingProperty, new Thickness(8, 5, 8, 5)));
+        style.Setters.Add(new Setter(MarginProperty, new Thickness(0, 2, 0, 7)));
         return style;
     }
 

@@ -18,7 +18,6 @@ namespace Cynofen.Toolbox
 {
     public sealed partial class MainWindow : Window
     {
-        private sealed record ModelSettings(string? Endpoint, string? Model);
         /// <summary>
         /// Refuses to run while clickTimer is set and asks for confirmation first. Inside RunJob,
         /// the download folder is deleted unless the installer actually started.

@@ -97,7 +97,7 @@ public sealed partial class MainWindow
                 // pattern and texts.
                 reverseRecipe.Click += (_, _) =>
                 {
-                    WriteSetting("recipe", new SavedRecipe(ModuleStore.StoredFiles(
+                    SaveSetting("recipe", new SavedRecipe(ModuleStore.StoredFiles(
                             selection.Text,
                             Current().Paths ?? ModuleStore.ParseFiles(selection.Text)),
                         reverseRecipe.IsChecked == true,
@@ -212,7 +212,7 @@ public sealed partial class MainWindow
                         value?.Text ?? "",
                         (string)pattern.SelectedItem,
                         replacement?.Text ?? "");
-                    WriteSetting("recipe", recipe);
+                    SaveSetting("recipe", recipe);
                     Status("The recipe steps were saved.");
                 });
             }
@@ -326,7 +326,7 @@ public sealed partial class MainWindow
                         AddButton(page, "Create Hermes audiobook note", async () =>
                         {
                             var note = await Task.Run(() => local.CreateReeltimexMetadataNote(ready), token);
-                            Status($"Created {file(note.NoteFile)} with {count(note.TracksStored, "track label")}.");
+                            Status($"Created {file(note.NoteFile)} with {Pluralize(note.TracksStored, "track label")}.");
                         });
                         if (CanGenerateAudiobookReel())
                         {
@@ -512,45 +512,45 @@ public sealed partial class MainWindow
         File.WriteAllText(conflict, "Existing review copy.\n");
         var files = new ToolInput(null, [intro, outro]);
         OpenTool("batch-renamer", files);
-        Selector pattern = Cell<Selector>("Rename pattern");
+        Selector pattern = FindCombo("Rename pattern");
         pattern.SelectedItem = "Suffix";
-        Cell<TextBox>("Pattern value").Text = "-final";
-        Cell<TextBox>("Preset name").Text = "Final suffix";
-        Click("Save preset");
+        FindText("Pattern value").Text = "-final";
+        FindText("Preset name").Text = "Final suffix";
+        ClickButton("Save preset");
         pattern.SelectedItem = "Prefix";
-        Cell<TextBox>("Pattern value").Text = "review-";
-        Cell<TextBox>("Preset name").Text = "Review prefix";
-        Click("Save preset");
+        FindText("Pattern value").Text = "review-";
+        FindText("Preset name").Text = "Review prefix";
+        ClickButton("Save preset");
         OpenTool("batch-renamer", files);
-        await OpenPreset("Final suffix", "intro-final.txt");
+        await LoadPresetFor("Final suffix", "intro-final.txt");
         // Two rows are expected, and both source files must still exist, because loading a preset
         // must not rename anything.
-        if (ToolRows() != 2 || !File.Exists(intro) || !File.Exists(outro))
+        if (ReadyCount() != 2 || !File.Exists(intro) || !File.Exists(outro))
         {
             throw new InvalidDataException("Loading a saved preset should only prepare the preview.");
         }
-        await OpenPreset("Review prefix", "review-outro.txt");
+        await LoadPresetFor("Review prefix", "review-outro.txt");
         // review-intro.txt already exists, so only the outro row may remain ready.
-        if (ToolRows() != 1 || !File.Exists(intro) || !File.Exists(outro) || File.Exists(renamedOutro))
+        if (ReadyCount() != 1 || !File.Exists(intro) || !File.Exists(outro) || File.Exists(renamedOutro))
         {
             throw new InvalidDataException("The preview did not block the existing destination.");
         }
-        Click("Apply selected changes");
-        await Wait(() => File.Exists(renamedOutro));
+        ClickButton("Apply selected changes");
+        await WaitUntil(() => File.Exists(renamedOutro));
         if (!File.Exists(intro) || File.Exists(outro) ||
             File.ReadAllText(conflict) != "Existing review copy.\n")
         {
             throw new InvalidDataException("The rename did not isolate the selected ready row.");
         }
-        Click("Undo completed rows");
-        await Wait(() => File.Exists(outro));
+        ClickButton("Undo completed rows");
+        await WaitUntil(() => File.Exists(outro));
         if (File.ReadAllText(outro) != "Closing clip.\n" ||
             File.ReadAllText(conflict) != "Existing review copy.\n")
         {
             throw new InvalidDataException("Undo did not restore the original file and preserve the existing copy.");
         }
         OpenTool("batch-renamer", files);
-        await OpenPreset("Review prefix", "review-outro.txt");
+        await LoadPresetFor("Review prefix", "review-outro.txt");
     }
 
     /// <summary>
@@ -620,7 +620,7 @@ public sealed partial class MainWindow
             var groups = await Task.Run(() => FindDuplicateGroups(root, token), token);
             AddCopy(rows, groups.Length == 0
                 ? "No exact duplicate files were found in this folder."
-                : count(groups.Length, "group of exact duplicates"));
+                : Pluralize(groups.Length, "group of exact duplicates"));
             foreach (var group in groups)
             {
                 AddCopy(rows, string.Join(Environment.NewLine, group.Select(file)));
@@ -732,7 +732,7 @@ public sealed partial class MainWindow
             bool ready = choosen && snapshotBaseline is not null;
             source.Text = choosen ? "Folder: " + snapshotFolder : "No folder selected.";
             baseline.Text = snapshotBaseline is null ? "No baseline opened." :
-                $"Baseline: {snapshotBaseline} · {count(snapshotBaselineCount, "file")}.";
+                $"Baseline: {snapshotBaseline} · {Pluralize(snapshotBaselineCount, "file")}.";
             save.IsEnabled = choosen;
             compare.IsEnabled = ready;
             export.IsEnabled = snapshotComparison is not null;
@@ -873,8 +873,8 @@ public sealed partial class MainWindow
         var package = packages["folder-snapshot"];
         var manifest = modules.Verify(package);
         modules.Install(package, manifest.Capabilities.ToHashSet(StringComparer.Ordinal));
-        string before = Root("before", "Cut 01", "remove.txt", "Retired cue.");
-        string after = Root("after", "Cut 02", "new.txt", "New cue.");
+        string before = PrepareSnapshotDemo("before", "Cut 01", "remove.txt", "Retired cue.");
+        string after = PrepareSnapshotDemo("after", "Cut 02", "new.txt", "New cue.");
         string baseline = Path.Combine(dataRoot, "baseline.json");
 
         OpenTool("folder-snapshot");

@@ -498,7 +498,7 @@ public sealed partial class MainWindow : Window
         page.Children.Add(summaryPreview);
         // The release check starts without being awaited; the discard keeps the page from waiting
         // on it.
-        Protect(() => _ = CheckForReleaseAsync());
+        Protect(() => _ = CheckForUpdates(quiet: true));
         ShowModelSettings(page);
     }
 

@@ -135,6 +135,8 @@ void ShowLibrary()
  // shell; FindResource throws when the key cannot be found.
  shell.Resources.Add(typeof(System.Windows.Controls.Primitives.ScrollBar),System.Windows.Application.Current.FindResource("LibraryScrollBar")!);
  WrapPanel filterRow=new();Dictionary<string,Button> filterButtons=new();
+ // The active filter and the tile shown in the inspector, kept while the page lives.
+ string activeFilter="All";ModuleManifest? chosen=null;
  foreach(var filter in new[]{"All","Installed","Reading","Audio","Design","Workflow","Files","Utilities"})
  {
   // Each button captures its own filter string through the foreach variable.
@@ -152,6 +154,21 @@ void ShowLibrary()
  search.TextChanged+=(_,_)=>{libraryQuery=search.Text;RenderCards();};
  gridScroll.ScrollChanged+=(_,_)=>WireLibraryWheel(gridScroll);
  RenderCards();
+ // Tiles that match the query and the filter; the chosen one fills the inspector.
+ void RenderCards()
+ {
+  cards.Children.Clear();details.Children.Clear();
+  foreach(var item in modules.Where(item=>item.Title.Contains(libraryQuery,StringComparison.CurrentCultureIgnoreCase)&&
+   (activeFilter=="All"||(activeFilter=="Installed"?IsInstalled(item.Id):ArtCategory(item.Id)==activeFilter))))
+   cards.Children.Add(Tile(item,item.Id==chosen?.Id,()=>{chosen=item;RenderCards();}));
+  if(chosen!=null)LibraryDetails(details,chosen);
+ }
+ void SelectFilter(string filter)
+ {
+  activeFilter=filter;
+  foreach(var (name,button) in filterButtons)button.Background=ColorBrush(name==filter?LibraryRaised:LibrarySurface);
+  RenderCards();
+ }
 }
 Button Tile(ModuleManifest item,bool selected,Action action)
 {

@@ -1,6 +1,6 @@
 /*
  * The Windows calls the window makes: global hotkeys, the clipboard listener, the foreground
- * window and power requests.
+ * window, power requests and the AutoClicker's mouse click.
  */
 using System.Runtime.InteropServices;
 
@@ -33,4 +33,14 @@ internal static partial class NativeDesktop
 
     [LibraryImport("kernel32.dll")]
     internal static partial uint SetThreadExecutionState(uint flags);
+
+    [LibraryImport("user32.dll")]
+    private static partial void mouse_event(uint flags, int x, int y, uint data, nuint extra);
+
+    /// <summary>A left click (down, then up) wherever the pointer is.</summary>
+    internal static void ClickAtCursor()
+    {
+        mouse_event(0x0002, 0, 0, 0, 0);
+        mouse_event(0x0004, 0, 0, 0, 0);
+    }
 }
