@@ -123,10 +123,10 @@ public sealed class FileJobs(string root)
     /// <summary>Receipts that still hold rows that were planned and not run.</summary>
     public FileReceipt[] ReadyJobs() => [.. Recover().Where(receipt => receipt.Rows.Any(row => row.State == "Ready"))];
 
-    /// <summary>Plans moving each existing file into the collection folder under root.</summary>
+    /// <summary>Plans sorting each file into the category folder beside it, as the downloads
+    /// sorter shows it.</summary>
     public static MoveRow[] PreviewCollect(string root, IEnumerable<string> paths) =>
-        [.. new FileJobs(root).Preview(paths.Select(path => new MoveRow(Path.GetFullPath(path),
-            Path.Combine(root, "collected", Path.GetFileName(path)), "Ready")))];
+        [.. new FileJobs(root).Preview(FileSuggestions.Sort([.. paths.Select(Path.GetFullPath)], "", null))];
 
     /// <summary>Runs the Ready rows and records them for undo.</summary>
     public Task<CollectResult> Collect(string root, IEnumerable<MoveRow> rows) => Task.Run(() =>

@@ -65,6 +65,24 @@ public sealed class FileJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task DownloadsAreSortedAndRecipesApplyOnlyTheChosenRows()
+    {
+        string photo = Write("photo.jpg", "P"), notes = Write("notes.pdf", "N");
+        var jobs = new FileJobs(root);
+        var sorted = await jobs.Collect(root, FileJobs.PreviewCollect(root, [photo]));
+        Assert.Empty(sorted.Failures);
+        Assert.True(File.Exists(Path.Combine(root, "Images", "photo.jpg")));
+
+        var recipe = new SavedRecipe([], true, "2024-", "Prefix", "");
+        var plan = FileRecipes.Preview(root, [notes], recipe.Steps, default);
+        Assert.Equal(Path.Combine(root, "Documents", "2024-notes.pdf"), Assert.Single(plan.Move).Destination);
+        Assert.Equal(2, plan.DryRun.Length);
+        var receipt = await new FileRecipes(root).ApplyAsync([notes], [], plan.Move, recipe.Steps, new Progress<ProgressUpdate>(), default);
+        Assert.Equal("Moved", Assert.Single(receipt.Rows).State);
+        Assert.Equal(2, jobs.Recover().Count);
+    }
+
+    [Fact]
     public void PresetsReplaceByNameAndRefuseABlankName()
     {
         var presets = new RenamePresets(root);
