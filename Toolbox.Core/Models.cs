@@ -70,7 +70,7 @@ public sealed class ModelClient(Uri endpoint, string model)
 /// <summary>Reads the JSON answers that the model prompts ask for.</summary>
 public static class ModelResults
 {
-    private static JsonNode Parse(string raw)
+    internal static JsonNode Parse(string raw)
     {
         int start = raw.IndexOf('{'), end = raw.LastIndexOf('}');
         return start < 0 || end < start ? throw new InvalidDataException("The model did not return JSON.")
@@ -166,7 +166,7 @@ public static class RewindDifficultRanking
         string recap = prompt[(prompt.IndexOf("\n\n", StringComparison.Ordinal) + 2)..];
         try
         {
-            var answer = JsonNode.Parse(raw[raw.IndexOf('{')..(raw.LastIndexOf('}') + 1)])!;
+            var answer = ModelResults.Parse(raw);
             var lines = new List<string>();
             foreach (string group in Groups)
             {
@@ -179,7 +179,7 @@ public static class RewindDifficultRanking
             }
             return lines.Count == 0 ? new(false, "The model ranked no quotes.", raw, []) : new(true, $"{lines.Count} quotes ranked.", raw, lines);
         }
-        catch (Exception error) when (error is JsonException or ArgumentOutOfRangeException or InvalidOperationException or NullReferenceException)
+        catch (Exception error) when (error is JsonException or InvalidDataException or InvalidOperationException or NullReferenceException)
         {
             return new(false, "The model's answer was not the JSON that was asked for.", raw, []);
         }

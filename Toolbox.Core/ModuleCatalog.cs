@@ -31,14 +31,21 @@ public sealed partial class ModuleCatalog(string root, string publisherKey)
 
     public static void WritePackage(string path, SignedPackage package) => LocalJson.Write(path, package, true);
 
-    public ModuleManifest Verify(SignedPackage package)
+    /// <summary>Whether signature (base64 DER, ECDSA P-256 over SHA-256) signs text's UTF-8 bytes
+    /// under publicKey (base64 SPKI). Module packages and update manifests share it.</summary>
+    internal static bool SignedBy(string publicKey, string? text, string? signature)
     {
         using var key = ECDsa.Create();
-        key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publisherKey), out _);
-        byte[] signature;
-        try { signature = Convert.FromBase64String(package.Signature ?? ""); }
-        catch (FormatException) { signature = []; }
-        if (package.Manifest is null || !key.VerifyData(Encoding.UTF8.GetBytes(package.Manifest), signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
+        key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
+        byte[] bytes;
+        try { bytes = Convert.FromBase64String(signature ?? ""); }
+        catch (FormatException) { bytes = []; }
+        return text is not null && key.VerifyData(Encoding.UTF8.GetBytes(text), bytes, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+    }
+
+    public ModuleManifest Verify(SignedPackage package)
+    {
+        if (!SignedBy(publisherKey, package.Manifest, package.Signature))
             throw new InvalidDataException("The module signature is not valid.");
         var manifest = JsonSerializer.Deserialize<ModuleManifest>(package.Manifest, LocalJson.Options);
         if (manifest is null || !ModuleId().IsMatch(manifest.Id ?? "") || !System.Version.TryParse(manifest.Version, out _))

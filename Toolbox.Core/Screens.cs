@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-
 namespace Toolbox.Core;
 
 /// <summary>Recognized text on a screenshot; position and size are percentages of the image.</summary>
@@ -8,7 +6,7 @@ public sealed record VisualRegion(string Text, float X, float Y, float Width, fl
 /// <summary>A review rectangle in percentages of the image, with who added it and why.</summary>
 public sealed record RedlineNote(string Owner, float X, float Y, float Width, float Height, string Reason);
 
-public static partial class StudioVisual
+public static class StudioVisual
 {
     public const string Finder = "Toolbox";
 
@@ -33,11 +31,7 @@ public static partial class StudioVisual
                 $"“{match.region.Text}” answers “{string.Join(", ", match.shared)}” from the task."))];
     }
 
-    private static HashSet<string> Words(string text) =>
-        [.. WordPattern().Matches(text.ToLowerInvariant()).Select(match => match.Value).Where(word => word.Length >= 4)];
-
-    [GeneratedRegex(@"\p{L}+")]
-    private static partial Regex WordPattern();
+    private static HashSet<string> Words(string text) => StudioText.Words(text);
 }
 
 public static class ScreenshotSearch

@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Text.Json;
 
 namespace Toolbox.Core;
@@ -27,10 +26,7 @@ public static class UpdateChecker
     {
         var signed = JsonSerializer.Deserialize<SignedManifest>(manifest, LocalJson.Options)
             ?? throw new InvalidDataException("The update manifest is empty.");
-        using var key = ECDsa.Create();
-        key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(channel.PublicKey), out _);
-        if (!key.VerifyData(Encoding.UTF8.GetBytes(signed.Release), Convert.FromBase64String(signed.Signature),
-                HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
+        if (!ModuleCatalog.SignedBy(channel.PublicKey, signed.Release, signed.Signature))
         {
             throw new InvalidDataException("The update manifest signature is not valid.");
         }

@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Window
         ClickButton("Load preset");
         // The preview line for each row ends with its destination, so this waits until the job
         // ends and that row is shown.
-        await WaitUntil(() => operation is null &&
+        await WaitForBatchRenamer(() => operation is null &&
                               Elements().OfType<TextBlock>().Any(text => text.Text.EndsWith(destination)));
     }
 }

@@ -536,14 +536,14 @@ public sealed partial class MainWindow
             throw new InvalidDataException("The preview did not block the existing destination.");
         }
         ClickButton("Apply selected changes");
-        await WaitUntil(() => File.Exists(renamedOutro));
+        await WaitForBatchRenamer(() => File.Exists(renamedOutro));
         if (!File.Exists(intro) || File.Exists(outro) ||
             File.ReadAllText(conflict) != "Existing review copy.\n")
         {
             throw new InvalidDataException("The rename did not isolate the selected ready row.");
         }
         ClickButton("Undo completed rows");
-        await WaitUntil(() => File.Exists(outro));
+        await WaitForBatchRenamer(() => File.Exists(outro));
         if (File.ReadAllText(outro) != "Closing clip.\n" ||
             File.ReadAllText(conflict) != "Existing review copy.\n")
         {

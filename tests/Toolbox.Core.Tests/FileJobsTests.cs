@@ -53,11 +53,12 @@ public sealed class FileJobsTests : IDisposable
     public void RenamePatternsAndRecipeOrder()
     {
         string clip = Write("clip.PNG", "");
-        Assert.Equal("clip-final.PNG", Path.GetFileName(FileSuggestions.Rename([clip], "Suffix", "-final", "").Single().Destination));
-        Assert.Equal("shot-001.PNG", Path.GetFileName(FileSuggestions.Rename([clip], "Sequence", "shot", "").Single().Destination));
-        Assert.Equal("Blocked", FileSuggestions.Rename([clip], "Replace", "clip", "a/b").Single().State);
+        var jobs = new FileJobs(root);
+        Assert.Equal("clip-final.PNG", Path.GetFileName(jobs.Plan([clip], "Suffix", "-final", "").Single().Destination));
+        Assert.Equal("shot-001.PNG", Path.GetFileName(jobs.Plan([clip], "Sequence", "shot", "").Single().Destination));
+        Assert.Equal("Blocked", jobs.Plan([clip], "Replace", "clip", "a/b").Single().State);
 
-        var sortFirst = FileSuggestions.Recipe([clip], new SavedRecipe(false, "Prefix", "new-", "")).Single();
+        var sortFirst = FileRecipes.Preview(root, [clip], new SavedRecipe(false, "Prefix", "new-", "").Steps, default).Move.Single();
         Assert.Equal(Path.Combine(root, "Images", "new-clip.PNG"), sortFirst.Destination);
         Assert.NotNull(FileRecipes.PreviewMissing([clip], new SavedRecipe(false, "Prefix", "", "").Sort));
         Directory.CreateDirectory(Path.Combine(root, "Images"));

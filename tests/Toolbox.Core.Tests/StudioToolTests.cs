@@ -9,13 +9,13 @@ public sealed class StudioToolTests
     [Fact]
     public void SafeAreaFlagsOnlyTheCueUnderTheActionButtons()
     {
-        var report = SubtitleSafeArea.Run(Srt, 1480);
+        var report = SubtitleSafeArea.Review(Srt, SubtitleSafeArea.Profile, 1480, StringComparer.OrdinalIgnoreCase);
         var covered = Assert.Single(report.Covered);
         Assert.Equal(2, covered.Index);
         Assert.Equal("Action buttons", Assert.Single(covered.Hits).Overlay);
         Assert.Equal(5000, report.DurationMs);
-        Assert.Empty(SubtitleSafeArea.Run(Srt.Replace("past the bridge", "onward"), 1480).Covered);
-        Assert.Throws<InvalidDataException>(() => SubtitleSafeArea.Run("1\nnot a time\nText", 1480));
+        Assert.Empty(SubtitleSafeArea.Review(Srt.Replace("past the bridge", "onward"), SubtitleSafeArea.Profile, 1480, StringComparer.OrdinalIgnoreCase).Covered);
+        Assert.Throws<InvalidDataException>(() => SubtitleSafeArea.Review("1\nnot a time\nText", SubtitleSafeArea.Profile, 1480, StringComparer.OrdinalIgnoreCase));
     }
 
     [Fact]
