@@ -3,6 +3,7 @@
  * main window and runs it.
  */
 using System.Windows.Media;
+using Toolbox.Core;
 
 namespace Cynofen.Toolbox;
 
@@ -19,6 +20,9 @@ public sealed class App : Application
         scrollBar.Setters.Add(new Setter(Control.ForegroundProperty, new SolidColorBrush(Color.FromRgb(0x34, 0x2F, 0x40))));
         app.Resources.Add("LibraryScrollBar", scrollBar);
         var window = new MainWindow();
+        // A mistake that a button, a timer or the start throws ends as an error on the status
+        // line, and the window stays open.
+        app.DispatcherUnhandledException += (_, e) => { e.Handled = true; window.Status(e.Exception.Message, StatusSeverity.Error); };
         app.MainWindow = window;
         window.Show();
         app.Run();

@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window {
         return style;
     }
 
-    private void Status(string text, StatusSeverity severity = StatusSeverity.Info) {
+    internal void Status(string text, StatusSeverity severity = StatusSeverity.Info) {
         status.Text = text;
         status.Foreground = ColorBrush(severity == StatusSeverity.Error ? LibraryError : LibraryMuted);
     }

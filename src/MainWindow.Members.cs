@@ -63,6 +63,7 @@ public sealed partial class MainWindow
     static readonly AwakeDuration[] AwakeDurations =
         [new("30 minutes", 30), new("1 hour", 60), new("2 hours", 120), new("Until turned off", null)];
     AwakeSession awakeState => new(this);
+    sealed record AwakeChoice(int Duration, bool Display);
 
     string? snapshotFolder, snapshotBaseline;
     int snapshotBaselineCount;

@@ -41,6 +41,8 @@ public sealed partial class MainWindow : Window
         Directory.CreateDirectory(dataRoot);
         modules = ModuleCatalog.FromStarterCatalog(Path.Combine(dataRoot, "modules"), catalogRoot);
         jobs = new FileJobs(dataRoot);
+        // The Stay Awake page saves its duration and display choice; they hold from the start on.
+        if (ReadSetting<AwakeChoice>("stay-awake") is { } awake) (awakeDurationIndex, awakeDisplay) = (awake.Duration, awake.Display);
         // Missing settings fall back to an empty clipboard history and DefaultLauncherKey, so a
         // first run needs no saved files.
         clips = ReadSetting<List<ClipboardEntry>>("clipboard") ?? [];
@@ -485,7 +487,7 @@ public sealed partial class MainWindow : Window
         AddButton(storageRow, "Copy Toolbox version", () => { Clipboard.SetText(CurrentRelease.ToString()); Status("Version copied to the clipboard."); });
         var summaryPreview = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed, Margin = new(0, 4, 0, 8) };
         System.Windows.Automation.AutomationProperties.SetName(summaryPreview, "Troubleshooting summary");
-        // Fills the read-only box, shows it and selects all of its text.
+        // Fills the read-only box, shows it, selects all of its text and copies it.
         AddButton(storageRow, "Copy troubleshooting summary", () =>
         {
             var text = ReadinessText(true);
@@ -493,9 +495,11 @@ public sealed partial class MainWindow : Window
             summaryPreview.Visibility = Visibility.Visible;
             summaryPreview.Focus();
             summaryPreview.SelectAll();
+            CopyText(text);
         });
         AddCopy(page, $"Version {CurrentRelease} · Preview");
         page.Children.Add(summaryPreview);
+        ShowUpdateSettings(page);
         // The release check starts without being awaited; the discard keeps the page from waiting
         // on it.
         Protect(() => _ = CheckForUpdates(quiet: true));
