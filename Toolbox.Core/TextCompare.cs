@@ -19,6 +19,11 @@ public sealed record TextChange(string Kind, string[] Before, string[] After, in
     public int RevisedLine => AfterStart;
     public TextSpan[]? OriginalSpans => WordChanges?[0]?.Before;
     public TextSpan[]? RevisedSpans => WordChanges?[0]?.After;
+
+    /// <summary>The block as one change a line, each with its own line numbers and word changes.</summary>
+    public IEnumerable<TextChange> Lines() => Enumerable.Range(0, Math.Max(Before.Length, After.Length)).Select(k =>
+        new TextChange(Kind, Before.Length > k ? [Before[k]] : [], After.Length > k ? [After[k]] : [],
+            Before.Length > k ? BeforeStart + k : 0, After.Length > k ? AfterStart + k : 0, WordChanges?[k..(k + 1)]));
 }
 
 public sealed class TextComparison(IReadOnlyList<TextChange> changes, TextSpan[] original, TextSpan[] revised)

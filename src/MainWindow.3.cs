@@ -1367,8 +1367,8 @@ public sealed partial class MainWindow : Window
                     comparison.Original, original: true));
                 results.Children.Add(TextPanel("Revised with changes highlighted",
                     comparison.Revised, original: false));
-                // One two-column row per change. A side with no line shows "No line".
-                foreach (var change in comparison.Changes)
+                // One two-column row per changed line. A side with no line shows "No line".
+                foreach (var change in comparison.Changes.SelectMany(change => change.Lines()))
                 {
                     var row = new Grid();
                     row.ColumnDefinitions.Add(new ColumnDefinition());

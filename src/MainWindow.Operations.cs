@@ -271,7 +271,7 @@ public sealed partial class MainWindow
                         recipe?.Sort ?? []), token);
                 }
                 var recipePreview = await Task.Run(() => FileRecipes.Preview(dataRoot,
-                    recipePaths, recipe.Steps, token), token);
+                    paths, recipe.Steps, token), token);
                 preview = recipePreview.Move;
                 previews.Children.Clear();
                 previews.Children.Add(DryRunSummary(recipePreview.DryRun));
@@ -295,8 +295,7 @@ public sealed partial class MainWindow
             previews.Children.Clear();
             if (id is "batch-renamer" or "drop-recipes")
             {
-                previews.Children.Add(DryRunSummary(await Task.Run(() =>
-                    FileRecipes.InventoryDryRun(dataRoot, token), token)));
+                ShowMoveChoices(preview, previews, choices);
             }
             SaveChoices(choices, previews, token);
             if (id is "batch-renamer" or "drop-recipes")
@@ -406,7 +405,7 @@ public sealed partial class MainWindow
                 // Progress reports are marshalled to the dispatcher with BeginInvoke, because the
                 // recipe runs on a worker thread.
                 await RunRecipeAsync(async progress =>
-                    await Task.Run(() => managed.ApplyAsync(recipePaths, rename, selected,
+                    await Task.Run(() => managed.ApplyAsync(paths, rename, selected,
                         recipe.Steps,
                         new Progress<ProgressUpdate>(update => Dispatcher.BeginInvoke(() => Progress(update))),
                         token), token));
@@ -464,7 +463,7 @@ public sealed partial class MainWindow
                 else
                 {
                     Error(file(Path.Combine(dataRoot, "error-log.txt")));
-                    string.Join(Environment.NewLine, failures);
+                    File.WriteAllText(Path.Combine(dataRoot, "error-log.txt"), string.Join(Environment.NewLine, failures));
                 }
             }
             else
@@ -661,7 +660,7 @@ public sealed partial class MainWindow
             };
             if (dialog.ShowDialog(this) == true)
             {
-                _ = RunJob(async token => await SaveSnapshot(dialog.FileName));
+                _ = SaveSnapshot(dialog.FileName);
             }
         });
         AddButton(folderButtons, "Open snapshot…", () =>
@@ -683,7 +682,7 @@ public sealed partial class MainWindow
         var comparisonButtons = ButtonRow(page);
         Button compare = AddButton(comparisonButtons, "Compare folder", () =>
         {
-            _ = RunJob(async token => await CompareSnapshotAsync());
+            _ = CompareSnapshotAsync();
         });
         Button export = AddButton(comparisonButtons, "Export report…", () =>
         {

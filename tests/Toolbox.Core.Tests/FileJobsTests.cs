@@ -66,21 +66,29 @@ public sealed class FileJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task DownloadsAreSortedAndRecipesApplyOnlyTheChosenRows()
+    public async Task DownloadsAreSortedAndARenameFirstRecipeRenamesEachFileOnce()
     {
-        string photo = Write("photo.jpg", "P"), notes = Write("notes.pdf", "N");
+        string photo = Write("photo.jpg", "P");
         var jobs = new FileJobs(root);
         var sorted = await jobs.Collect(root, FileJobs.PreviewCollect(root, [photo]));
         Assert.Empty(sorted.Failures);
         Assert.True(File.Exists(Path.Combine(root, "Images", "photo.jpg")));
 
-        var recipe = new SavedRecipe([], true, "2024-", "Prefix", "");
-        var plan = FileRecipes.Preview(root, [notes], recipe.Steps, default);
-        Assert.Equal(Path.Combine(root, "Documents", "2024-notes.pdf"), Assert.Single(plan.Move).Destination);
-        Assert.Equal(2, plan.DryRun.Length);
-        var receipt = await new FileRecipes(root).ApplyAsync([notes], [], plan.Move, recipe.Steps, new Progress<ProgressUpdate>(), default);
-        Assert.Equal("Moved", Assert.Single(receipt.Rows).State);
+        // As the window calls it with "Run rename before sort": the chosen files, and them again
+        // as the files named for renaming, with no ticked rows.
+        string[] paths = [Write("a.txt", "A"), Write("b.png", "B")];
+        var recipe = new SavedRecipe([], true, "x-", "Prefix", "");
+        var plan = FileRecipes.Preview(root, paths, recipe.Steps, default);
+        Assert.Equal([Path.Combine(root, "Documents", "x-a.txt"), Path.Combine(root, "Images", "x-b.png")], plan.Move.Select(row => row.Destination));
+        Assert.All(plan.Move, row => Assert.Equal("Ready", row.State));
+        Assert.Equal(Path.Combine(root, "x-a.txt"), plan.DryRun[0].Destination);
+        var receipt = await new FileRecipes(root).ApplyAsync(paths, paths, [], recipe.Steps, new Progress<ProgressUpdate>(), default);
+        Assert.Equal("B", File.ReadAllText(Path.Combine(root, "Images", "x-b.png")));
         Assert.Equal(2, jobs.Recover().Count);
+
+        jobs.Undo(receipt);
+        Assert.Equal("A", File.ReadAllText(paths[0]));
+        Assert.False(File.Exists(Path.Combine(root, "Documents", "x-a.txt")));
     }
 
     [Fact]

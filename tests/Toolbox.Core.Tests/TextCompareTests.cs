@@ -20,5 +20,16 @@ public sealed class TextCompareTests
     }
 
     [Fact]
+    public void EveryChangedLineIsARowWithItsOwnNumbersAndWords()
+    {
+        var comparison = TextCompare.Compare("one\ntwo old\nthree old\nfour\nfive", "one\ntwo new\nthree new\nfive\nsix");
+        var rows = comparison.Changes.SelectMany(change => change.Lines()).ToArray();
+        Assert.Equal([(2, 2), (3, 3), (4, 0), (0, 5)], rows.Select(row => (row.OriginalLine, row.RevisedLine)));
+        Assert.Equal(["three ", "old"], rows[1].OriginalSpans!.Select(span => span.Text));
+        Assert.Equal(["two old", "three old", "four", "six"], rows.Select(row => row.Original ?? row.Revised));
+        Assert.Null(rows[2].RevisedSpans);
+    }
+
+    [Fact]
     public void RefusesTwoEmptyDrafts() => Assert.Throws<ArgumentException>(() => TextCompare.Run("", "\n"));
 }
