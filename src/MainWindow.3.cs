@@ -622,12 +622,13 @@ public sealed partial class MainWindow : Window
         background.TextChanged += (_, _) => export.IsEnabled = false;
         export.IsEnabled = false;
 
-        // The self-test loads the sample, then sets both swatches to the same colour and checks
-        // the update, and finally exports the report.
+        // The self-test loads the sample and updates the previews, then sets both swatches to the
+        // same colour and checks the update, and finally exports the report.
         if (smokeReport is not null)
         {
             sample.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            // The sample must produce exactly three preview tiles, with export enabled, titled
+            update.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            // The updated sample must produce exactly three preview tiles, with export enabled, titled
             // Thumbnail, Packaging and Storefront in that order.
             if (previews.Children.Count != 3 || !export.IsEnabled ||
                 !(assessment?.Rows.Select(row => row.Title)
@@ -949,8 +950,8 @@ public sealed partial class MainWindow : Window
                 FriendlyError("Could not read the screenshot", error);
             }
         });
-        // Adds a rectangle that copies the selected note, owner included, with new bounds and
-        // reason. The original finding stays in the list.
+        // Adds a reviewer's rectangle that copies the selected note with new bounds and reason.
+        // The original finding stays in the list.
         AddButton(changes, "Add region", () =>
         {
             if (list.SelectedIndex < 0 || list.SelectedIndex >= notes.Count)
@@ -979,6 +980,7 @@ public sealed partial class MainWindow : Window
                 // 20, the width is min(20, 10) = 10; for X 99 it is max(2, 1) = 2.
                 notes.Add(selected with
                 {
+                    Owner = reviewer,
                     X = values[0],
                     Y = values[1],
                     Width = Math.Max(2, Math.Min(values[2], 100 - values[0])),

@@ -226,12 +226,14 @@ public sealed partial class MainWindow
             string[] rename = paths;
             if (id == "batch-renamer")
             {
-                // The rename plan is built on a worker thread; only the result is assigned back to
-                // preview.
+                // The rename plan is built on a worker thread from the choices read here; only the
+                // result is assigned back to preview.
+                string patternName = (string)pattern.SelectedItem, patternValue = value.Text,
+                    replacementText = replacement.Text;
                 preview = await Task.Run(() =>
                 {
                     var renameFiles = new FileJobs(dataRoot);
-                    return renameFiles.Plan(paths, (string)pattern.SelectedItem, value.Text, replacement.Text);
+                    return renameFiles.Plan(paths, patternName, patternValue, replacementText);
                 }, token);
             }
             else if (id == "drop-recipes")
@@ -243,11 +245,12 @@ public sealed partial class MainWindow
                 // rename is already part of the plan.
                 if (renameFirst)
                 {
+                    string patternName = (string)pattern.SelectedItem, patternValue = value.Text,
+                        replacementText = replacement.Text;
                     preview = await Task.Run(() =>
                     {
                         var renameFiles = new FileJobs(dataRoot);
-                        return renameFiles.Plan(paths, (string)pattern.SelectedItem, value.Text,
-                            replacement.Text);
+                        return renameFiles.Plan(paths, patternName, patternValue, replacementText);
                     }, token);
                     // These are planned names only; the files have not moved during preview.
                     recipePaths = [.. preview.Select(row => row.Destination)];
@@ -359,10 +362,12 @@ public sealed partial class MainWindow
             var rename = paths;
             if (id == "batch-renamer")
             {
+                string patternName = (string)pattern.SelectedItem, patternValue = value.Text,
+                    replacementText = replacement.Text;
                 await Task.Run(() =>
                 {
                     var renameFiles = new FileJobs(dataRoot);
-                    preview = renameFiles.Plan(paths, (string)pattern.SelectedItem, value.Text, replacement.Text);
+                    preview = renameFiles.Plan(paths, patternName, patternValue, replacementText);
                 }, token);
             }
             else if (id == "drop-recipes")
@@ -374,11 +379,12 @@ public sealed partial class MainWindow
                 var recipePaths = paths;
                 if (renameFirst)
                 {
+                    string patternName = (string)pattern.SelectedItem, patternValue = value.Text,
+                        replacementText = replacement.Text;
                     preview = await Task.Run(() =>
                     {
                         var renameFiles = new FileJobs(dataRoot);
-                        return renameFiles.Plan(paths, (string)pattern.SelectedItem, value.Text,
-                            replacement.Text);
+                        return renameFiles.Plan(paths, patternName, patternValue, replacementText);
                     }, token);
                     recipePaths = [.. preview.Select(row => row.Destination)];
                 }

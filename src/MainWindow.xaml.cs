@@ -121,8 +121,8 @@ void ShowLibrary()
  TextBox search=new(){Text=libraryQuery,Height=31,Margin=new(0,4,10,4),Padding=new(8,5,8,4),ToolTip="Search modules",Tag="Search modules"};
  Grid searchFrame=new();searchFrame.Children.Add(search);
  TextBlock hint=LibraryText("Search modules",12,LibraryMuted);
- // The hint sits over the TextBox and ignores hit testing so clicks reach the box; its visibility
- // is set here from the starting text only.
+ // The hint sits over the TextBox and ignores hit testing so clicks reach the box; it shows only
+ // while the box is empty.
  hint.Margin=new(9,4,0,4);hint.VerticalAlignment=VerticalAlignment.Center;hint.IsHitTestVisible=false;
  hint.Visibility=search.Text.Length==0?Visibility.Visible:Visibility.Collapsed;
  searchFrame.Children.Add(hint);
@@ -151,7 +151,7 @@ void ShowLibrary()
   BorderBrush=ColorBrush(LibraryLine),BorderThickness=new(1,0,0,0)};
  Grid.SetColumn(inspector,1);shell.Children.Add(inspector);scroll.Content=shell;
  // The query is stored before RenderCards so later rebuilds of the page see the same text.
- search.TextChanged+=(_,_)=>{libraryQuery=search.Text;RenderCards();};
+ search.TextChanged+=(_,_)=>{libraryQuery=search.Text;hint.Visibility=search.Text.Length==0?Visibility.Visible:Visibility.Collapsed;RenderCards();};
  gridScroll.ScrollChanged+=(_,_)=>WireLibraryWheel(gridScroll);
  RenderCards();
  // Tiles that match the query and the filter; the chosen one fills the inspector.
