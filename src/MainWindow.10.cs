@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window
         {
             // Rows go into a HashSet; because rows support with, they are records, so Contains
             // compares them by value.
-            var selected = choices.Where(choice => choice.Item2.IsChecked == true).Select(choice => choice.Item1).ToHashSet();
+            var selected = choices.Where(choice => choice.Selected.IsChecked == true).Select(choice => choice.Row).ToHashSet();
             selectedCount = selected.Count;
             if (selectedCount == 0)
             {

@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
 			await Analyze(false);
 		}
 
-		public void SelectionChanged(object? _, SelectionChangedEventArgs _1)
+		public void SelectionChanged(object? sender, SelectionChangedEventArgs args)
 		{
 			window.StopAudioPreview();
 			// Before any analysis the text is empty. Once a report exists but the placeholder is

@@ -24,17 +24,17 @@ namespace Cynofen.Toolbox;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class ab
+    private sealed partial class LibrarySearch
     {
         /// <summary>
         /// A tool is listed only when it is installed and its title contains the query, ignoring
         /// case in the current culture. An empty query matches every installed tool.
         /// </summary>
         internal bool Matches(ModuleManifest item)
-        => qb.IsInstalled(item.Id) && item.Title.Contains(query.Text, StringComparison.CurrentCultureIgnoreCase);
+        => owner.IsInstalled(item.Id) && item.Title.Contains(query.Text, StringComparison.CurrentCultureIgnoreCase);
 
         internal void OnQueryChanged(object sender, TextChangedEventArgs e)
-        => qd();
+        => refresh();
 
         internal void OnQueryKeyDown(object sender, WpfKeyEventArgs args)
         {
@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
             if (args.Key == Key.Enter && first != null)
             {
                 args.Handled = true;
-                qb.OpenTool(first);
+                owner.OpenTool(first);
             }
         }
 
@@ -54,10 +54,10 @@ public sealed partial class MainWindow : Window
     private sealed class ModuleTile
     {
         public ModuleManifest module;
-        public ab search;
+        public LibrarySearch search;
 
         internal void Open()
-        => search.qb.OpenTool(module.Id);
+        => search.owner.OpenTool(module.Id);
     }
 
     private sealed class SettingsPage
@@ -588,9 +588,9 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class an
+    private sealed partial class SoundFontAuditPage
     {
-        public MainWindow tu;
+        public MainWindow owner;
         public TextBox original;
         public TextBox replacement;
         public UniformGrid inputs;
@@ -600,22 +600,22 @@ public sealed partial class MainWindow : Window
         public Button export;
 
         internal void LoadSample()
-        => tu.Protect(ReadSamples);
+        => owner.Protect(ReadSamples);
 
         internal void ReadSamples()
         {
-            original.Text = SoundFontAudit.ReadList(Path.Combine(tu.catalogRoot, "soundfont-original-demo.tsv"));
-            replacement.Text = SoundFontAudit.ReadList(Path.Combine(tu.catalogRoot, "soundfont-replacement-demo.tsv"));
+            original.Text = SoundFontAudit.ReadList(Path.Combine(owner.catalogRoot, "soundfont-original-demo.tsv"));
+            replacement.Text = SoundFontAudit.ReadList(Path.Combine(owner.catalogRoot, "soundfont-replacement-demo.tsv"));
         }
 
         internal void Compare()
-        => tu.Protect(RunCompare);
+        => owner.Protect(RunCompare);
 
         internal void RunCompare()
-        => ui();
+        => compareLists();
 
         internal void Export()
-        => tu.Protect(SaveReport);
+        => owner.Protect(SaveReport);
 
         internal void SaveReport()
         {
@@ -624,8 +624,8 @@ public sealed partial class MainWindow : Window
                 Filter = "Text report|*.txt",
                 FileName = "soundfont-program-mapping.txt"
             };
-            if (dialog.ShowDialog(tu).GetValueOrDefault())
-                uj(dialog.FileName);
+            if (dialog.ShowDialog(owner).GetValueOrDefault())
+                exportMapping(dialog.FileName);
         }
 
         internal void OnOriginalChanged(object sender, TextChangedEventArgs e)
@@ -638,11 +638,11 @@ public sealed partial class MainWindow : Window
         {
             var panel = new StackPanel { Margin = margin };
             inputs.Children.Add(panel);
-            TextBox input = tu.Input(label, null, true, panel);
+            TextBox input = owner.Input(label, null, true, panel);
             input.Height = 116;
             // The accessible name includes the list label, so screen readers can tell the two Open
             // buttons apart.
-            AutomationProperties.SetName(AddButton(ButtonRow(panel), "Open TSV…", () => tu.Protect(() =>
+            AutomationProperties.SetName(AddButton(ButtonRow(panel), "Open TSV…", () => owner.Protect(() =>
             {
                 var dialog = new OpenFileDialog
                 {
@@ -651,7 +651,7 @@ public sealed partial class MainWindow : Window
                 };
                 // Loading a file replaces the text, which raises the change handler and clears any
                 // earlier audit.
-                if (dialog.ShowDialog(tu).GetValueOrDefault())
+                if (dialog.ShowDialog(owner).GetValueOrDefault())
                     input.Text = SoundFontAudit.ReadList(dialog.FileName);
             })), "Open " + label.ToLowerInvariant() + " TSV");
             return input;

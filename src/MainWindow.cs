@@ -313,7 +313,7 @@ public sealed partial class MainWindow : Window
         query.TextChanged += (_, _) => draw(); draw();
         // With no matches, Enter passes an empty id, which OpenTool runs through its IsInstalled
         // check.
-        query.KeyDown += (_, event_) => { if (event_.Key == Key.Enter) OpenTool(first?.Tag as string ?? ""); };
+        query.KeyDown += (_, args) => { if (args.Key == Key.Enter) OpenTool(first?.Tag as string ?? ""); };
         // Focus is deferred to Loaded when the box is not yet in the visual tree, where Focus
         // would have no effect.
         if (query.IsLoaded) query.Focus();
