@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
 			if(mix) {
 				// Each label uses the region's position in Differences as its index; a region from
 				// 1.25 to 2.5 s at position 0 reads "Region 1 · A 1.250–2.500 s".
-				var choices = result.Differences.Select((AudioDifference region, int index) => new AudioChoice(index, $"Region {index + 1} · A {region.Start:F3}–{region.End:F3} s")).ToArray();
+				var choices = result.Differences.Select((region, index) => new AudioChoice(index, $"Region {index + 1} · A {region.Start:F3}–{region.End:F3} s")).ToArray();
 				// With no differences, a single choice with index -1 stands in, so SelectedPreview
 				// returns null and playback falls back to the whole-file previews.
 				regions.ItemsSource = choices.Length == 0 ? [new AudioChoice(-1, "Aligned opening")] : choices;
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
 				// whether the user picked other files in the meantime.
 				var localA = pathA;
 				var localB = pathB;
-				if(demo == false) {
+				if(!demo) {
 					if(localA is null || (mix && localB is null))
 						throw new ArgumentException(mix ? "Choose both WAV bounces first." : "Choose a WAV loop first.");
 				}
@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
 				token.ThrowIfCancellationRequested();
 				// The result is dropped if the user switched modules, if the page no longer holds
 				// this summary, or if either path changed during analysis.
-				if(window.selectedModule != id || window.page.Children.Contains(summary) == false || localA != pathA || localB != pathB) {
+				if(window.selectedModule != id || !window.page.Children.Contains(summary) || localA != pathA || localB != pathB) {
 					return;
 				}
 				// A demo clears the chosen paths so that the file label describes the synthetic

@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
         Border card = new()
         {
             Background = ColorBrush(LibrarySurface),
-            BorderBrush = ColorBrush(Outline),
+            BorderBrush = ColorBrush(LibraryLine),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(15),
             Padding = new Thickness(14)
@@ -238,12 +238,12 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(new TextBlock { Text = title, Foreground = ColorBrush("#F3F5F6"), FontSize = 17, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.WrapWithOverflow });
         panel.Children.Add(Step(intro, false));
         for (int i = 0; i < steps.Length; i++) panel.Children.Add(Step(steps[i], true, (i + 1).ToString(CultureInfo.InvariantCulture)));
-        panel.Children.Add(new TextBlock { Text = "Result", Margin = new Thickness(0, 16, 0, 0), Foreground = ColorBrush(MutedText), FontSize = 13 });
+        panel.Children.Add(new TextBlock { Text = "Result", Margin = new Thickness(0, 16, 0, 0), Foreground = ColorBrush(LibraryMuted), FontSize = 13 });
         foreach (string item in results) panel.Children.Add(new TextBlock
         {
             Text = item,
             Margin = new Thickness(0, 5, 0, 0),
-            Foreground = ColorBrush(MutedText),
+            Foreground = ColorBrush(LibraryMuted),
             TextWrapping = TextWrapping.WrapWithOverflow
         });
         foreach (UIElement item in content) panel.Children.Add(item);
@@ -260,7 +260,7 @@ public sealed partial class MainWindow : Window
         Padding = new Thickness(10),
         Background = ColorBrush(LibrarySurface),
         Foreground = ColorBrush("#F3F5F6"),
-        BorderBrush = ColorBrush(Outline),
+        BorderBrush = ColorBrush(LibraryLine),
         CaretBrush = ColorBrush("#F3F5F6"),
         FontFamily = new FontFamily("Consolas"),
         FontSize = 13

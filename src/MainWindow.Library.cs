@@ -133,7 +133,7 @@ void ShowLibrary()
  StackPanel details=new(){Margin=new(15)};ScrollViewer inspectorScroll=new(){Content=details,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
  // A type-keyed resource makes the LibraryScrollBar style implicit for every ScrollBar inside
  // shell; FindResource throws when the key cannot be found.
- shell.Resources.Add(typeof(System.Windows.Controls.Primitives.ScrollBar),System.Windows.Application.Current.FindResource("LibraryScrollBar")!);
+ shell.Resources.Add(typeof(ScrollBar),Application.Current.FindResource("LibraryScrollBar"));
  WrapPanel filterRow=new();Dictionary<string,Button> filterButtons=new();
  // The active filter and the tile shown in the inspector, kept while the page lives.
  string activeFilter="All";ModuleManifest? chosen=null;

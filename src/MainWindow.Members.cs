@@ -24,8 +24,6 @@ public sealed partial class MainWindow
     const string LibraryRaised = "#2A2535";
     const string LibraryGreen = "#7FD3A2";
     const string LibraryError = "#F28B82";
-    const string MutedText = LibraryMuted;
-    const string Outline = LibraryLine;
     const uint DefaultLauncherKey = 0x20u;
     const string StayAwakeId = "stay-awake";
     const string CurrentRelease = "1.0.0";
@@ -82,7 +80,6 @@ public sealed partial class MainWindow
     bool checkingPublicRelease;
 
     ClipboardVault? clipboardService => new(this);
-    ClipboardVault? store => clipboardService;
 
     /// <summary>The Stay Awake page reads and drives the session through this view.</summary>
     private sealed class AwakeSession(MainWindow window)

@@ -328,7 +328,7 @@ public sealed partial class MainWindow
                         AddButton(page, "Create Hermes audiobook note", async () =>
                         {
                             var note = await Task.Run(() => local.CreateReeltimexMetadataNote(ready), token);
-                            Status($"Created {file(note.NoteFile)} with {Pluralize(note.TracksStored, "track label")}.");
+                            Status($"Created {Path.GetFileName(note.NoteFile)} with {Pluralize(note.TracksStored, "track label")}.");
                         });
                         if (CanGenerateAudiobookReel())
                         {
@@ -468,14 +468,14 @@ public sealed partial class MainWindow
                 }
                 else
                 {
-                    Error(file(Path.Combine(dataRoot, "error-log.txt")));
+                    Error(Path.GetFileName(Path.Combine(dataRoot, "error-log.txt")));
                     File.WriteAllText(Path.Combine(dataRoot, "error-log.txt"), string.Join(Environment.NewLine, failures));
                 }
             }
             else
             {
                 rename = [.. paths.Where(File.Exists).Select(Path.GetFullPath)];
-                _ = await filesForJob.Collect(dataRoot, SelectedRows(choices));
+                await filesForJob.Collect(dataRoot, SelectedRows(choices));
                 SaveSelectedFiles(ModuleStore.StoredFiles(selection.Text, paths));
                 // Recovered jobs whose names match the removable suffix lead to the password
                 // prompt; otherwise the collect finishes directly.
@@ -628,7 +628,7 @@ public sealed partial class MainWindow
                 : Pluralize(groups.Length, "group of exact duplicates"));
             foreach (var group in groups)
             {
-                AddCopy(rows, string.Join(Environment.NewLine, group.Select(file)));
+                AddCopy(rows, string.Join(Environment.NewLine, group.Select(Path.GetFileName)));
             }
         }));
         page.Children.Add(rows);

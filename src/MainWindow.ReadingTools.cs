@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window {
     private void SaveSetting<T>(string name, T value) => LocalJson.Write(SettingsPath(name), value, true);
 
     private void ShowMemoryCheck(string initial) {
-        _ = AddCopy(page, "Write what you remember, then --- SOURCE NOTE --- on its own line, then paste the original note.", false);
+        AddCopy(page, "Write what you remember, then --- SOURCE NOTE --- on its own line, then paste the original note.", false);
         TextBox source = Input("Recall and source note", initial, true, null);
         StackPanel buttons = ButtonRow(page);
         StackPanel results = new();
@@ -93,38 +93,38 @@ public sealed partial class MainWindow : Window {
             copy = "";
             results.Children.Clear();
         };
-        _ = AddButton(buttons, "Load sample", () => {
+        AddButton(buttons, "Load sample", () => {
             source.Text = File.ReadAllText(Path.Combine(catalogRoot, "memory-check-demo.txt"));
             copy = "";
             results.Children.Clear();
         });
         // The result list and copy text are rebuilt from scratch on each check, so results never
         // pile up across runs.
-        _ = AddButton(buttons, "Check recall", () => {
+        AddButton(buttons, "Check recall", () => {
             copy = "";
             results.Children.Clear();
             MemoryCheck check = MemoryCheck.Run(source.Text);
             // Notes are shown on screen only and are left out of the copy text.
-            foreach(string note in check.Notes) _ = AddCopy(results, note, true);
+            foreach(string note in check.Notes) AddCopy(results, note, true);
             foreach(MemoryJudgment item in check.Results) {
-                _ = AddCopy(results, Describe(item), false);
+                AddCopy(results, Describe(item), false);
                 // Each judgment is followed by a blank line in the copy text. Missing quotes
                 // further down get a single newline each.
                 copy += Describe(item) + Environment.NewLine + Environment.NewLine;
             }
             foreach(MemoryQuote missed in check.Missing) {
-                _ = AddCopy(results, DescribeMissing(missed), false);
+                AddCopy(results, DescribeMissing(missed), false);
                 copy += DescribeMissing(missed) + Environment.NewLine;
             }
             Status($"Strong {check.Strong} · Weak {check.Weak} · Wrong {check.Wrong} · Missing {check.Missing.Count}");
         });
-        _ = AddButton(buttons, "Copy results", () => {
+        AddButton(buttons, "Copy results", () => {
             if(copy.Length > 0) {
-                System.Windows.Clipboard.SetText(copy);
+                Clipboard.SetText(copy);
                 Status(ToolboxModuleResources.MemoryCopied);
             }
         });
-        _ = page.Children.Add(results);
+        page.Children.Add(results);
     }
 
     /// <summary>
@@ -140,13 +140,13 @@ public sealed partial class MainWindow : Window {
         $"Missing · source line {item.Line} · “{item.Text}”";
 
     private void ShowReadingPlan(string? smokeReport) {
-        _ = AddCopy(page, "Allocate the rest of a book across the days you have. A page limit of 0 marks a day off.", false);
+        AddCopy(page, "Allocate the rest of a book across the days you have. A page limit of 0 marks a day off.", false);
         UniformGrid row = new() { Columns = 2 };
-        _ = page.Children.Add(row);
+        page.Children.Add(row);
         StackPanel totalColumn = new() { Margin = new Thickness(0, 0, 10, 0) };
         StackPanel completedColumn = new();
-        _ = row.Children.Add(totalColumn);
-        _ = row.Children.Add(completedColumn);
+        row.Children.Add(totalColumn);
+        row.Children.Add(completedColumn);
         TextBox total = Input("Book length in pages", null, false, totalColumn);
         TextBox completed = Input("Last page read", null, false, completedColumn);
         TextBox days = Input("Days and page limits, one per line · Monday | 80", null, true);
@@ -166,13 +166,13 @@ public sealed partial class MainWindow : Window {
         Button build = AddButton(buttons, "Build plan", () => {
             results.Children.Clear();
             plan = ReadingPlan.Build(total.Text, completed.Text, days.Text);
-            _ = AddCopy(results, ReadingModuleText.Overview(plan), false);
-            _ = AddCopy(results, ToolboxModuleResources.ReadingScheduleHeading, true);
+            AddCopy(results, ReadingModuleText.Overview(plan), false);
+            AddCopy(results, ToolboxModuleResources.ReadingScheduleHeading, true);
             foreach(ReadingDay day in plan.Days) {
-                _ = AddCopy(results, ReadingModuleText.Day(day), false);
+                AddCopy(results, ReadingModuleText.Day(day), false);
             }
             foreach(string note in plan.Notes) {
-                _ = AddCopy(results, ReadingModuleText.Note(note), true);
+                AddCopy(results, ReadingModuleText.Note(note), true);
             }
             // Copy becomes available only after a successful build. If Build throws, the button
             // keeps its previous state.
@@ -180,10 +180,10 @@ public sealed partial class MainWindow : Window {
             Status(plan.Summary);
         });
         copy = AddButton(buttons, "Copy plan", () => {
-            if(plan is not null) System.Windows.Clipboard.SetText(plan.Report);
+            if(plan is not null) Clipboard.SetText(plan.Report);
         });
         copy.IsEnabled = false;
-        _ = page.Children.Add(results);
+        page.Children.Add(results);
         // Editing any of the three inputs clears the plan display and disables copy until the plan
         // is rebuilt.
         total.TextChanged += (_, _) => {
@@ -201,8 +201,8 @@ public sealed partial class MainWindow : Window {
         // Self-test mode: it drives the real buttons and throws InvalidDataException if an
         // expected result is wrong.
         if(smokeReport is not null) {
-            sample.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            build.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+            sample.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            build.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // Pages left in the sample: 360 − 190 = 170, starting at page 191. The second day must
             // cover 191–220, which is 30 pages.
             if(plan is null || plan.Assigned != 240 || plan.Shortfall != 0 ||
@@ -216,13 +216,13 @@ public sealed partial class MainWindow : Window {
             if(copy.IsEnabled) {
                 throw new InvalidDataException("Copy stayed enabled after changing the plan.");
             }
-            build.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+            build.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             if(plan is null || plan.Shortfall != 30 || !plan.Report.Contains("331–360", StringComparison.Ordinal)) {
                 throw new InvalidDataException("Reading Plan Reflow did not report the sample shortfall.");
             }
             // The sample is rebuilt at the end so the window is left showing the unmodified plan.
-            sample.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            build.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+            sample.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            build.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
     }
 
@@ -239,17 +239,17 @@ public sealed partial class MainWindow : Window {
         RewindSessions sessions = new(dataRoot);
         string? loadedName = null;
         string? savedSource = null;
-        _ = AddCopy(page, "Saved sessions", true);
-        _ = AddCopy(page, "Save a book’s source and listening marker on this device.", false);
+        AddCopy(page, "Saved sessions", true);
+        AddCopy(page, "Save a book’s source and listening marker on this device.", false);
         ComboBox sessionPicker = new() {
             Width = 270,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left
+            HorizontalAlignment = HorizontalAlignment.Left
         };
         AutomationProperties.SetName(sessionPicker, "Saved Rewind session");
-        _ = page.Children.Add(sessionPicker);
+        page.Children.Add(sessionPicker);
         StackPanel library = ButtonRow(page);
         TextBox sessionName = Input("Session name", null, false, null);
-        _ = AddCopy(page, "Paste notes or a transcript. Place --- STOP HERE --- on its own line at the point you reached.", false);
+        AddCopy(page, "Paste notes or a transcript. Place --- STOP HERE --- on its own line at the point you reached.", false);
         StackPanel editorBody = new();
         TextBox source = Input("Source text and listening marker", initial, true, editorBody);
         Expander editor = new() {
@@ -258,7 +258,7 @@ public sealed partial class MainWindow : Window {
             Content = editorBody
         };
         AutomationProperties.SetName(editor, "Edit source");
-        _ = page.Children.Add(editor);
+        page.Children.Add(editor);
         StackPanel buttons = ButtonRow(page);
         StackPanel results = new();
         string copy = "";
@@ -278,7 +278,7 @@ public sealed partial class MainWindow : Window {
         Button deleteSession = AddButton(library, "Delete saved session…", () => {
             string selected = sessionPicker.SelectedItem?.ToString()
                 ?? throw new RewindSourceException("Load a saved session to delete");
-            MessageBoxResult confirmed = System.Windows.MessageBox.Show(
+            MessageBoxResult confirmed = MessageBox.Show(
                 "This deletes the saved session only. Your book and audio files are unchanged.",
                 "Delete Rewind session?", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
             // Anything other than OK, including closing the dialog, leaves the session in place.
@@ -322,12 +322,12 @@ public sealed partial class MainWindow : Window {
             copy = "";
             results.Children.Clear();
             (string heard, string context, string full) = RewindSession.Build(source.Text);
-            _ = AddCopy(results, ToolboxModuleResources.RewindHeard, true);
-            _ = AddCopy(results, heard, false);
-            _ = AddCopy(results, ToolboxModuleResources.RewindRecall, true);
-            _ = AddCopy(results, context, false);
-            _ = AddCopy(results, ToolboxModuleResources.RewindFull, true);
-            _ = AddCopy(results, full, false);
+            AddCopy(results, ToolboxModuleResources.RewindHeard, true);
+            AddCopy(results, heard, false);
+            AddCopy(results, ToolboxModuleResources.RewindRecall, true);
+            AddCopy(results, context, false);
+            AddCopy(results, ToolboxModuleResources.RewindFull, true);
+            AddCopy(results, full, false);
             // The copy text uses plain \n separators, not Environment.NewLine.
             copy = $"{heard}\n\n{ToolboxModuleResources.RewindRecall}\n{context}\n\n{ToolboxModuleResources.RewindFull}\n{full}\n";
             Status(ToolboxModuleResources.RewindRecap);
@@ -348,27 +348,27 @@ public sealed partial class MainWindow : Window {
         // users click.
         void pickAndBuild(string name) {
             sessionPicker.SelectedItem = name;
-            openSession.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+            openSession.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             buildRecap();
         }
 
         // The store is first read inside Protect, so an unreadable session folder shows a status
         // message instead of stopping the page from being built.
         Protect(RefreshRewindPicker);
-        _ = AddButton(buttons, "Load sample", () => {
+        AddButton(buttons, "Load sample", () => {
             source.Text = File.ReadAllText(Path.Combine(catalogRoot, "rewind-demo.txt"));
             sessionName.Text = ToolboxModuleResources.RewindSampleName;
             savedSource = null;
             copy = "";
             results.Children.Clear();
         });
-        _ = AddButton(buttons, "Save session", () => {
+        AddButton(buttons, "Save session", () => {
             saveSession();
             Status(ToolboxModuleResources.RewindSessionSaved);
         });
-        _ = AddButton(buttons, "Build recap", buildRecap);
+        AddButton(buttons, "Build recap", buildRecap);
         if(ModelConfigured()) {
-            _ = AddButton(buttons, "Rank quotes with AI…", () => {
+            AddButton(buttons, "Rank quotes with AI…", () => {
                 string recap;
                 // The recap is built before anything is cleared, so an invalid source leaves the
                 // previous results on screen.
@@ -388,13 +388,13 @@ public sealed partial class MainWindow : Window {
                     // A rejected ranking shows the raw model text, or a fallback line when there
                     // is none, so the user can see why it failed.
                     if(!result.Accepted) {
-                        _ = AddCopy(results, result.Message, true);
-                        _ = AddCopy(results, result.RawResponse ?? "Ollama did not return model text.", false);
+                        AddCopy(results, result.Message, true);
+                        AddCopy(results, result.RawResponse ?? "Ollama did not return model text.", false);
                         Status(result.Message);
                         return;
                     }
                     foreach(string line in result.Lines) {
-                        _ = AddCopy(results, line, false);
+                        AddCopy(results, line, false);
                         copy += line + Environment.NewLine;
                     }
                     // When there is no raw response, the message stands alone. Otherwise it is
@@ -403,13 +403,13 @@ public sealed partial class MainWindow : Window {
                 });
             });
         }
-        _ = AddButton(buttons, "Copy recap", () => {
+        AddButton(buttons, "Copy recap", () => {
             if(copy.Length > 0) {
-                System.Windows.Clipboard.SetText(copy);
+                Clipboard.SetText(copy);
                 Status(ToolboxModuleResources.RewindCopied);
             }
         });
-        _ = page.Children.Add(results);
+        page.Children.Add(results);
         // Self-test: two sessions are saved under different names. Each must rebuild with its own
         // listening marker and must never include lines from the other.
         if(runDemo) {
@@ -457,21 +457,21 @@ public sealed partial class MainWindow : Window {
 
     private void ShowShortcutPractice(string? smokeReport) {
         StackPanel editor = new();
-        _ = page.Children.Add(editor);
-        _ = AddCopy(editor, "Paste one action and shortcut per row, separated by a tab. Write chords like Shift+J.", false);
+        page.Children.Add(editor);
+        AddCopy(editor, "Paste one action and shortcut per row, separated by a tab. Write chords like Shift+J.", false);
         TextBox deck = Input("Shortcut list", null, true, editor);
         deck.Height = 142;
 
         StackPanel toolbar = ButtonRow(page);
-        StackPanel body = new() { Margin = new Thickness(0, 12, 0, 0), Visibility = System.Windows.Visibility.Collapsed };
-        _ = page.Children.Add(body);
+        StackPanel body = new() { Margin = new Thickness(0, 12, 0, 0), Visibility = Visibility.Collapsed };
+        page.Children.Add(body);
         TextBlock summary = AddCopy(body, "", true);
         TextBlock prompt = AddCopy(body, "", true);
         prompt.FontSize = 22;
         TextBlock feedback = AddCopy(body, "", false);
-        Button capture = new() { Content = "Press a shortcut here", HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        Button capture = new() { Content = "Press a shortcut here", HorizontalAlignment = HorizontalAlignment.Left };
         AutomationProperties.SetName(capture, "Focus shortcut practice");
-        _ = body.Children.Add(capture);
+        body.Children.Add(capture);
         // Clicking only gives the button focus, so that the next key press reaches PreviewKeyDown
         // below.
         capture.Click += (_, _) => capture.Focus();
@@ -487,8 +487,8 @@ public sealed partial class MainWindow : Window {
             round = null;
             summary.Text = prompt.Text = feedback.Text = "";
             answer.Text = "";
-            editor.Visibility = System.Windows.Visibility.Visible;
-            body.Visibility = System.Windows.Visibility.Collapsed;
+            editor.Visibility = Visibility.Visible;
+            body.Visibility = Visibility.Collapsed;
         });
         start = AddButton(toolbar, "Start round", () => {
             round = new ShortcutRound(deck.Text, Random.Shared);
@@ -497,8 +497,8 @@ public sealed partial class MainWindow : Window {
             renderCurrent();
         });
         edit = AddButton(toolbar, "Edit list", () => {
-            editor.Visibility = System.Windows.Visibility.Visible;
-            body.Visibility = System.Windows.Visibility.Collapsed;
+            editor.Visibility = Visibility.Visible;
+            body.Visibility = Visibility.Collapsed;
             summary.Text = prompt.Text = feedback.Text = "";
             attempts.Clear();
             round = null;
@@ -510,8 +510,8 @@ public sealed partial class MainWindow : Window {
             attempts.Clear();
             round = null;
             summary.Text = prompt.Text = feedback.Text = answer.Text = "";
-            editor.Visibility = System.Windows.Visibility.Visible;
-            body.Visibility = System.Windows.Visibility.Collapsed;
+            editor.Visibility = Visibility.Visible;
+            body.Visibility = Visibility.Collapsed;
             renderCurrent();
         };
         capture.PreviewKeyDown += (_, keyEvent) => {
@@ -544,8 +544,8 @@ public sealed partial class MainWindow : Window {
 
         void renderCurrent() {
             bool active = round is not null;
-            editor.Visibility = active ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-            body.Visibility = active ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            editor.Visibility = active ? Visibility.Collapsed : Visibility.Visible;
+            body.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
             summary.Text = round?.Summary ?? "";
             prompt.Text = round?.Prompt ?? "";
             feedback.Text = round?.Feedback ?? "";
@@ -558,16 +558,16 @@ public sealed partial class MainWindow : Window {
 
         renderCurrent();
         if(smokeReport is not null) {
-            load.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            start.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            if(editor.Visibility != System.Windows.Visibility.Collapsed) {
+            load.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            start.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            if(editor.Visibility != Visibility.Collapsed) {
                 throw new InvalidDataException("Shortcut Practice showed the answer list during a round.");
             }
             // The key is raised directly on the capture control, so the self-test covers the same
             // path as a real key press.
-            capture.RaiseEvent(new System.Windows.Input.KeyEventArgs(
+            capture.RaiseEvent(new KeyEventArgs(
                 Keyboard.PrimaryDevice, PresentationSource.FromVisual(this)!, 0, Key.O) {
-                RoutedEvent = System.Windows.Input.Keyboard.PreviewKeyDownEvent
+                RoutedEvent = Keyboard.PreviewKeyDownEvent
             });
             // The first prompt is expected to stay on screen after the wrong key O, with exactly
             // one miss recorded.
@@ -577,7 +577,7 @@ public sealed partial class MainWindow : Window {
             // A wrong shortcut returns once at the end of the ordinary round.
             foreach(string attempt in new[] { "O", "M", "S", "Shift+J" }) {
                 answer.Text = attempt;
-                check.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                check.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
             // After four more answers the one missed action returns as a retry, with 4 actions
             // completed.
@@ -639,13 +639,13 @@ public sealed partial class MainWindow : Window {
     }
 
     private void ShowSoundFontAudit(string? smokeReport) {
-        _ = AddCopy(page, "Compare exported program lists. Open a UTF-8 TSV or paste Bank, Program, and Name columns.", false);
+        AddCopy(page, "Compare exported program lists. Open a UTF-8 TSV or paste Bank, Program, and Name columns.", false);
         UniformGrid inputs = new() { Columns = 2 };
-        _ = page.Children.Add(inputs);
+        page.Children.Add(inputs);
 
         TextBox listInput(string label, Thickness margin) {
             StackPanel column = new() { Margin = margin };
-            _ = inputs.Children.Add(column);
+            inputs.Children.Add(column);
             return Input(label, null, true, column);
         }
 
@@ -653,10 +653,10 @@ public sealed partial class MainWindow : Window {
         TextBox replacement = listInput("Replacement program list", new Thickness(0));
         StackPanel buttons = ButtonRow(page);
         TextBlock summary = AddCopy(page, "", true);
-        summary.Visibility = System.Windows.Visibility.Collapsed;
-        ListBox results = new() { MaxHeight = 285, Background = ColorBrush(LibrarySurface), Foreground = Foreground, Visibility = System.Windows.Visibility.Collapsed };
+        summary.Visibility = Visibility.Collapsed;
+        ListBox results = new() { MaxHeight = 285, Background = ColorBrush(LibrarySurface), Foreground = Foreground, Visibility = Visibility.Collapsed };
         AutomationProperties.SetName(results, "Program mappings");
-        _ = page.Children.Add(results);
+        page.Children.Add(results);
         ProgramAudit? audit = null;
         Button sample = AddButton(buttons, "Load sample", () => {
             original.Text = File.ReadAllText(Path.Combine(catalogRoot, "soundfont-program-audit-original.txt"));
@@ -668,9 +668,9 @@ public sealed partial class MainWindow : Window {
             results.Items.Clear();
             audit = ProgramAudit.Build(original.Text, replacement.Text);
             summary.Text = audit.Summary;
-            summary.Visibility = System.Windows.Visibility.Visible;
+            summary.Visibility = Visibility.Visible;
             foreach(ProgramChange change in audit.Changes) results.Items.Add(ProgramLabel(change));
-            results.Visibility = System.Windows.Visibility.Visible;
+            results.Visibility = Visibility.Visible;
             export.IsEnabled = true;
             Status(audit.Summary);
         });
@@ -687,13 +687,13 @@ public sealed partial class MainWindow : Window {
             results.Items.Clear();
             audit = null;
             export.IsEnabled = false;
-            results.Visibility = summary.Visibility = System.Windows.Visibility.Collapsed;
+            results.Visibility = summary.Visibility = Visibility.Collapsed;
         };
         replacement.TextChanged += (_, _) => {
             results.Items.Clear();
             audit = null;
             export.IsEnabled = false;
-            results.Visibility = summary.Visibility = System.Windows.Visibility.Collapsed;
+            results.Visibility = summary.Visibility = Visibility.Collapsed;
         };
 
         void exportMapping(string path) {
@@ -702,8 +702,8 @@ public sealed partial class MainWindow : Window {
         }
 
         if(smokeReport is not null) {
-            sample.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            compare.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+            sample.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            compare.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // The sample must give exactly one of each kind of change, and it must list both the
             // missing program 048 and the Glass Lead rename.
             if(audit?.Summary != "1 missing · 1 renamed · 1 added · 1 unchanged"
@@ -716,12 +716,12 @@ public sealed partial class MainWindow : Window {
             // Clearing the replacement list must hide the results and disable export through the
             // TextChanged handler.
             replacement.Text = "";
-            if(export.IsEnabled || results.Visibility != System.Windows.Visibility.Collapsed) {
+            if(export.IsEnabled || results.Visibility != Visibility.Collapsed) {
                 throw new InvalidDataException("Editing the input did not clear the old program mapping.");
             }
             // The text is restored and compared again, so the window ends with the audit visible.
             replacement.Text = temporary;
-            compare.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+            compare.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             Status("Program mapping exported.");
         }
     }
@@ -749,7 +749,7 @@ public sealed partial class MainWindow : Window {
             DisplayMemberPath = "Label",
             SelectedIndex = awakeDurationIndex,
             Width = 200,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left
+            HorizontalAlignment = HorizontalAlignment.Left
         };
         AutomationProperties.SetName(duration, "Duration");
         CheckBox display = new() {

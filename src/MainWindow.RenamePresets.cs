@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
         pattern.SelectedItem = preset.Pattern;
         value.Text = preset.Value;
         replacement.Text = preset.Replacement;
-        Act();
+        ClearPreview();
         if (files.Length == 0)
         {
             Status($"Loaded “{preset.Name}”. Choose files to preview.");
@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
         var argument = value?.Text ?? "";
         var replace = replacement?.Text ?? "";
         var renameFirst = reverseRecipe?.IsChecked == true;
-        Act();
+        ClearPreview();
         IReadOnlyDictionary<int, string>? suggestions = null;
         if (useAi)
         {

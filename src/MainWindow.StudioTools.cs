@@ -170,8 +170,7 @@ public sealed partial class MainWindow : Window
         // Calling again with the same flags returns the previous state and leaves the request
         // unchanged. Masking that state with all three flags confirms that continuous, system and
         // display were all set.
-        var displayFlags = systemAndDisplay;
-        if ((NativeDesktop.SetThreadExecutionState(displayFlags) & displayFlags) != displayFlags)
+        if ((NativeDesktop.SetThreadExecutionState(systemAndDisplay) & systemAndDisplay) != systemAndDisplay)
         {
             throw new InvalidOperationException("Windows did not register both power requests.");
         }
@@ -193,7 +192,7 @@ public sealed partial class MainWindow : Window
         var systemFlags = 0x80000001u;
         // Masking with continuous, system and display and comparing to continuous with system
         // proves that the display bit was clear while the system bit was set.
-        if ((NativeDesktop.SetThreadExecutionState(systemFlags) & displayFlags) != systemFlags)
+        if ((NativeDesktop.SetThreadExecutionState(systemFlags) & systemAndDisplay) != systemFlags)
         {
             throw new InvalidOperationException("Windows did not register the system-only request.");
         }

@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
             await Task.Yield();
             // Candidates are sent in `displayed` order, so the returned indices refer to positions
             // in that list.
-            var indices = await llamaConfiguration!.ModelClient(default).GuardedModelTaskAsync(c => ScreenshotSemanticRanker.RankTask(
+            var indices = await modelSettings!.ModelClient(default).GuardedModelTaskAsync(c => ScreenshotSemanticRanker.RankTask(
                 query.Text, displayed.Select(c => (Probe(c.Path), c.Reason, c.Confidence)), c), default);
             // Both checks run again after the await, because the query may have been edited while
             // the model worked. With three displayed results, index 3 or −1 is rejected.
@@ -204,7 +204,7 @@ public sealed partial class MainWindow : Window
         var items = new List<(CheckBox Select, TextBox Title, TextBox Owner, TextBox Due, string Id)>();
         AddButton(page, "Extract actions locally", () => Protect(() => Show(ActionExtractor.Extract(source.Text))));
         // Both the local and the model extraction replace the list through Show.
-        if (ModelConfigured()) AddButton(page, "Extract with AI…", async () => Show(await llamaConfiguration!.ModelClient(default).GuardedModelTaskAsync(c => ModelReviewTasks.ExtractActions(source.Text, c), default)));
+        if (ModelConfigured()) AddButton(page, "Extract with AI…", async () => Show(await modelSettings!.ModelClient(default).GuardedModelTaskAsync(c => ModelReviewTasks.ExtractActions(source.Text, c), default)));
         AddButton(page, "Export selected Markdown…", () => Protect(() =>
         {
             // Takes checked rows whose title is not blank. Blank owner or due fields become null,
@@ -245,15 +245,15 @@ public sealed partial class MainWindow : Window
         AddButton(row, "Enable capture for this session", () => Protect(() => Status(clipboardService?.Enable() == true ? "Clipboard capture is on for this session." : "Clipboard capture is already on.")));
         AddButton(row, "Pause capture", () => Protect(() => { clipboardService?.Pause(); Status("Clipboard capture is paused."); }));
         AddButton(row, "Refresh", Refresh);
-        AddButton(row, "Clear history, including pins", () => Protect(() => { store!.Clear(); Status("Removed all clipboard text from the encrypted history."); Refresh(); }));
+        AddButton(row, "Clear history, including pins", () => Protect(() => { clipboardService!.Clear(); Status("Removed all clipboard text from the encrypted history."); Refresh(); }));
         // The list is rebuilt on every keystroke in the search box.
         query.TextChanged += (_, _) => Refresh();
         Refresh();
 
         void Refresh()
         {
-            // Leaves the list untouched when capture or the encrypted store isn't available.
-            if (clipboardService is null || store is null) return;
+            // Leaves the list untouched when the clipboard history isn’t available.
+            if (clipboardService is null) return;
             rows.Children.Clear();
             foreach (var entry in ClipboardHistory.Search(clipboardService.Snapshot(),query.Text))
             {

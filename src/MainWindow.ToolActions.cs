@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
                 if (score > 0) matched.Add((file, text, score));
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException ||
-                                       ex is System.Runtime.InteropServices.COMException || ex is InvalidOperationException)
+                                       ex is COMException || ex is InvalidOperationException)
             {
                 // A score of 1 is the lowest positive score, so an image matched only by name
                 // ranks with the weakest OCR matches.
@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Extracts the action items with TextTools alone, without a model request.
     /// </summary>
-    void ExtractActionItems() => ShowActionItems(global::Toolbox.Core.TextTools.ExtractActions(source.Text));
+    void ExtractActionItems() => ShowActionItems(TextTools.ExtractActions(source.Text));
 
     async Task ReviewActionItems(CancellationToken token)
     {

@@ -460,20 +460,20 @@ public sealed partial class MainWindow : Window
         AddCopy(page, "Startup", true);
         var startup = new CheckBox
         { Content = new TextBlock { Text = "Open the Launcher when Toolbox starts", Foreground = Foreground }, IsChecked = ReadSetting<bool?>("start-in-launcher") ?? false, Margin = new(0, 3, 0, 6) };
-        System.Windows.Automation.AutomationProperties.SetName(startup, "Open the Launcher when Toolbox starts");
+        AutomationProperties.SetName(startup, "Open the Launcher when Toolbox starts");
         // The startup choice is saved on each click, without a separate save button.
-        startup.Click += (_, _) => SaveSetting("start-in-launcher", startup!.IsChecked == true);
+        startup.Click += (_, _) => SaveSetting("start-in-launcher", startup.IsChecked == true);
         page.Children.Add(startup);
         AddCopy(page, "Keyboard shortcuts", true);
         AddCopy(page, "Launcher shortcut", false);
         var combo = new ComboBox { ItemsSource = new[] { "Space", "F8", "F9" }, Width = 200, HorizontalAlignment = HorizontalAlignment.Left };
-        System.Windows.Automation.AutomationProperties.SetName(combo, "Launcher shortcut");
+        AutomationProperties.SetName(combo, "Launcher shortcut");
         combo.SelectedItem = KeyLabel(preferredHotkey);
         page.Children.Add(combo);
         var row = ButtonRow(page);
-        // Maps the combo text back to the codes KeyLabel reads; any other selection becomes 0x20,
-        // Space.
-        AddButton(row, "Save launcher shortcut", () => RegisterLauncher(combo!.SelectedItem switch { "F8" => 0x77u, "F9" => 0x78u, _ => 0x20u }, true));
+        // Maps the combo text back to the codes KeyLabel reads; any other selection becomes
+        // DefaultLauncherKey, Space.
+        AddButton(row, "Save launcher shortcut", () => RegisterLauncher(combo.SelectedItem switch { "F8" => 0x77u, "F9" => 0x78u, _ => DefaultLauncherKey }, true));
         AddButton(row, "Restore default", () => RegisterLauncher(DefaultLauncherKey, true)).ToolTip = "Ctrl+Shift+Space";
         AddCopy(page, "AutoClicker stops with Ctrl+Shift+F11.");
         AddCopy(page, "Storage", true);
@@ -486,12 +486,12 @@ public sealed partial class MainWindow : Window
         }));
         AddButton(storageRow, "Copy Toolbox version", () => { Clipboard.SetText(CurrentRelease.ToString()); Status("Version copied to the clipboard."); });
         var summaryPreview = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed, Margin = new(0, 4, 0, 8) };
-        System.Windows.Automation.AutomationProperties.SetName(summaryPreview, "Troubleshooting summary");
+        AutomationProperties.SetName(summaryPreview, "Troubleshooting summary");
         // Fills the read-only box, shows it, selects all of its text and copies it.
         AddButton(storageRow, "Copy troubleshooting summary", () =>
         {
             var text = ReadinessText(true);
-            summaryPreview!.Text = text;
+            summaryPreview.Text = text;
             summaryPreview.Visibility = Visibility.Visible;
             summaryPreview.Focus();
             summaryPreview.SelectAll();
@@ -542,7 +542,7 @@ public sealed partial class MainWindow : Window
         var target = container ?? page;
         AddCopy(target, label);
         var box = new TextBox { Text = value ?? "", AcceptsReturn = multiline, TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap, MinHeight = multiline ? 95 : 33, VerticalScrollBarVisibility = multiline ? ScrollBarVisibility.Auto : ScrollBarVisibility.Hidden };
-        System.Windows.Automation.AutomationProperties.SetName(box, label);
+        AutomationProperties.SetName(box, label);
         target.Children.Add(box);
         return box;
     }
@@ -570,7 +570,7 @@ public sealed partial class MainWindow : Window
     static Button AddButton(Panel target, string label, Action action)
     {
         var button = new Button { Content = label, HorizontalAlignment = HorizontalAlignment.Left };
-        System.Windows.Automation.AutomationProperties.SetName(button, label);
+        AutomationProperties.SetName(button, label);
         button.Click += (_, _) => action();
         target.Children.Add(button);
         return button;
