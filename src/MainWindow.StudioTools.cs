@@ -899,7 +899,7 @@ public sealed partial class MainWindow : Window
                     (int)Math.Ceiling(right - left), (int)Math.Ceiling(bottom - top)));
                 // Floor on the start and ceiling on the size widen the crop to whole pixels, so no
                 // marked area is cut off.
-                var cropped = new CroppedBitmap((BitmapSource)review.Image,
+                var cropped = new CroppedBitmap(review.Image,
                     new Int32Rect((int)Math.Floor(left), (int)Math.Floor(top),
                     (int)Math.Ceiling(right - left), (int)Math.Ceiling(bottom - top)));
                 // The image and a magenta frame are created once and reused on later runs. The
