@@ -468,7 +468,7 @@ public sealed partial class MainWindow
                 }
                 else
                 {
-                    Error(Path.GetFileName(Path.Combine(dataRoot, "error-log.txt")));
+                    Error("error-log.txt");
                     File.WriteAllText(Path.Combine(dataRoot, "error-log.txt"), string.Join(Environment.NewLine, failures));
                 }
             }
